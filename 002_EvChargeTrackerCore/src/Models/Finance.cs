@@ -200,6 +200,9 @@ public class ExchangeRate
     /// The rate of Currency on RateDate against the base currency.
     /// </summary>
     public decimal Rate { get; set; }
+
+    /// <summary>When the rate was downloaded (UTC).</summary>
+    public DateTime FetchedAt { get; set; }
 }
 
 public class AppSetting

@@ -120,7 +120,7 @@ public static class BonusService
 
     /// <summary>True for the kinds that raise the balance (everything but a redemption).</summary>
     public static bool IsCredit(BonusBookingKind kind) =>
-        kind is BonusBookingKind.Recurring or BonusBookingKind.OneTime or BonusBookingKind.Correction;
+        kind is BonusBookingKind.Earned or BonusBookingKind.Promotion or BonusBookingKind.Correction;
 
     /// <summary>
     /// True if a programme applies to a charging session: a card restricts a programme to that
