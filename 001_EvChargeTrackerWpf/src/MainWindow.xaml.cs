@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         {
             var s = LocalSettings.Current.ToConnection();
             AppState.Provider = s.Provider;
-            if (s.Provider == DatabaseProvider.Sqlite)
+            if (s.Provider == DatabaseProvider.LocalFile)
             {
                 var dir = Path.GetDirectoryName(s.FilePath);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
             }
             // With no users stored, the dialog creates the first user instead of checking
             // credentials.
-            var dialog = new LoginWindow(firstUser: !hasUsers) { Owner = this };
+            var dialog = new LoginWindow(createAdmin: !hasUsers) { Owner = this };
             if (dialog.ShowDialog() != true || dialog.User is null)
             {
                 ApplyRights();

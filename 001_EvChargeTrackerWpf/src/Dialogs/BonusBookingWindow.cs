@@ -35,10 +35,10 @@ public partial class BonusBookingWindow : Window
     }
 
     private static bool IsNegative(BonusBookingKind kind) =>
-        kind is BonusBookingKind.Redemption or BonusBookingKind.Expiry;
+        kind is BonusBookingKind.Redeemed or BonusBookingKind.Expired;
 
     private BonusBookingKind SelectedKind =>
-        (KindBox.SelectedItem as KindChoice)?.Kind ?? BonusBookingKind.Earning;
+        (KindBox.SelectedItem as KindChoice)?.Kind ?? BonusBookingKind.Earned;
 
     private async Task LoadAsync()
     {
@@ -58,7 +58,7 @@ public partial class BonusBookingWindow : Window
         var kinds = (List<KindChoice>)KindBox.ItemsSource!;
         // A new booking starts as an earning; First needs every kind to have an entry, which the
         // constructor builds from the whole enum.
-        KindBox.SelectedItem = kinds.First(k => k.Kind == (booking?.Kind ?? BonusBookingKind.Earning));
+        KindBox.SelectedItem = kinds.First(k => k.Kind == (booking?.Kind ?? BonusBookingKind.Earned));
         DateBox.Text = when.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
 
         if (booking is not null)
@@ -66,9 +66,9 @@ public partial class BonusBookingWindow : Window
             // Negative kinds are stored with a minus sign but edited as a positive magnitude,
             // which is what Save_Click expects and negates again.
             var points = IsNegative(booking.Kind) ? Math.Abs(booking.Points) : booking.Points;
-            PointsBox.Text = Num.Format(points, decimals: 2);
+            PointsBox.Text = Num.Format(points, 2);
             EuroBox.Text = booking.EuroValue is { } euro
-                ? Num.Format(Math.Abs(euro), decimals: 2, min: 2)
+                ? Num.Format(Math.Abs(euro), 2, 2)
                 : "";
             DescriptionBox.Text = booking.Description;
             ExpiresBox.Text = booking.ExpiresOn?.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) ?? "";
@@ -102,7 +102,7 @@ public partial class BonusBookingWindow : Window
             };
             choices.AddRange(sessions.Select(s => new NamedChoice(s.Id,
                 s.StartedAt.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture)
-                + " · " + Num.Format(s.EnergyKWh, decimals: 3) + " kWh"
+                + " · " + Num.Format(s.EnergyKWh, 3) + " kWh"
                 + (s.NetworkName.Length > 0 ? " · " + s.NetworkName : ""))));
 
             SessionBox.ItemsSource = choices;
@@ -182,7 +182,7 @@ public partial class BonusBookingWindow : Window
             ? Loc.T("BO_NoRate")
             : Loc.F("BO_ValueHint",
                 Money.Format(sign * points.Value * rate.EuroPerPoint, "EUR"),
-                Num.Format(rate.EuroPerPoint, decimals: 6, min: 2),
+                Num.Format(rate.EuroPerPoint, 6, 2),
                 _program.Unit);
     }
 

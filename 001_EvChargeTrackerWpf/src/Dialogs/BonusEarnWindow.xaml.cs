@@ -43,7 +43,7 @@ public partial class BonusEarnWindow : Window
         RulesText.Text = Loc.F("BO_EarnHint", parts.Count == 0 ? Loc.T("BO_AllCharges") : string.Join(", ", parts));
 
         // From the day after the newest credit, so a charge is not proposed twice.
-        var lastCredit = program.Bookings.Where(b => b.Kind == BonusBookingKind.Credit).Select(b => (DateOnly?)b.BookedOn).Max();
+        var lastCredit = program.Bookings.Where(b => b.Kind == BonusBookingKind.Earned).Select(b => (DateOnly?)b.BookedOn).Max();
         // Without any credit yet, the default start is January 1 of the current year. The day
         // after the newest credit also keeps later charges on that day from being proposed.
         var from = lastCredit?.AddDays(1) ?? new DateOnly(DateTime.Today.Year, 1, 1);
@@ -143,7 +143,7 @@ public partial class BonusEarnWindow : Window
                 {
                     BonusProgramId = _program.Id,
                     BookedOn = DateOnly.FromDateTime(s.StartedAt),
-                    Kind = BonusBookingKind.Credit,
+                    Kind = BonusBookingKind.Earned,
                     Points = row.Proposal.Points,
                     Description = Loc.F("BO_EarnDescription", Num.Format(s.EnergyKWh, 3, 0),
                         s.NetworkName.Length > 0 ? s.NetworkName : s.CardName),

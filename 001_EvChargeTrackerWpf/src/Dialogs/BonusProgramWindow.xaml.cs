@@ -29,8 +29,8 @@ public partial class BonusProgramWindow : Window
         ExpiryRoundingBox.ItemsSource = new List<RoundingChoice>
         {
             new(ExpiryRounding.Exact, Loc.T("BO_RoundExact")),
-            new(ExpiryRounding.Month, Loc.T("BO_RoundMonth")),
-            new(ExpiryRounding.Year, Loc.T("BO_RoundYear")),
+            new(ExpiryRounding.EndOfMonth, Loc.T("BO_RoundMonth")),
+            new(ExpiryRounding.EndOfYear, Loc.T("BO_RoundYear")),
         };
         ExpiryRoundingBox.SelectedIndex = 0;
         Loaded += async (_, _) => await LoadAsync();

@@ -102,7 +102,7 @@ public partial class InvoiceLinkWindow : Window
             DateBox.Text = stored.InvoiceDate?.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture) ?? "";
             SummaryText.Text = Loc.T("IN_Reading");
             var file = await InvoiceStore.ReadAsync(db, id, tenantId);
-            _text = file is null ? null : await InvoiceReader.ReadAsync(file.Value.Content, file.Value.FileName);
+            _text = file is null ? null : await InvoiceReader.ReadAsync(file.Value.Bytes, file.Value.FileName);
         }
 
         FileText.Text = _fileName;
@@ -158,7 +158,7 @@ public partial class InvoiceLinkWindow : Window
             to = DateTime.Today.AddDays(1);
         }
 
-        var pool = await AppState.VisibleSessions(db, unassignedOnly: false)
+        var pool = await AppState.VisibleSessions(db)
             .AsNoTracking()
             .Include(s => s.Vehicle)
             .Where(s => s.StartedAt >= from && s.StartedAt < to || invoiceId != null && s.InvoiceId == invoiceId)
@@ -286,6 +286,23 @@ public partial class InvoiceLinkWindow : Window
         if (Rows.Count == 0)
         {
             Rows.Add(new LinkRow(null, null) { Selected = Options[0] });
+        }
+    }
+
+    /// <summary>
+    /// An invoice that bills a period rather than single charges: every session of the period that
+    /// no other invoice holds gets a row, priced at the period's price per kWh.
+    /// </summary>
+    private void ProposePeriod(RecognizedPeriod period)
+    {
+        Rows.Clear();
+        foreach (var option in Options.Where(o => o.Session is not null && o.OtherInvoice is null))
+        {
+            Rows.Add(new LinkRow(null, period.PricePerKWh) { Selected = option });
+        }
+        if (Rows.Count == 0)
+        {
+            Rows.Add(new LinkRow(null, period.PricePerKWh) { Selected = Options[0] });
         }
     }
 
@@ -549,7 +566,7 @@ public partial class InvoiceLinkWindow : Window
         try
         {
             await using var db = AppState.NewDb();
-            var session = await AppState.VisibleSessions(db, unassignedOnly: false).AsNoTracking().Include(s => s.Vehicle)
+            var session = await AppState.VisibleSessions(db).AsNoTracking().Include(s => s.Vehicle)
                 .FirstOrDefaultAsync(s => s.Id == newId);
             if (session is null)
             {
@@ -673,7 +690,7 @@ public partial class InvoiceLinkWindow : Window
 
             // Сессии, снятые с этого счёта, освобождаются; выбранные привязываются к нему.
             var ids = linked.Select(r => r.Selected!.Session!.Id).ToList();
-            var sessions = await AppState.VisibleSessions(db, unassignedOnly: false)
+            var sessions = await AppState.VisibleSessions(db)
                 .Where(s => ids.Contains(s.Id) || _invoiceId != null && s.InvoiceId == _invoiceId)
                 .ToListAsync();
             foreach (var session in sessions.Where(s => !ids.Contains(s.Id)))

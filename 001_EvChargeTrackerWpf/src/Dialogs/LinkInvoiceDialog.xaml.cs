@@ -14,20 +14,6 @@ namespace EvChargeTracker.Wpf.Dialogs;
 // an invoice imported from file: its name, content and hash, plus the text read from it
 public sealed record InvoiceImport(string FileName, byte[] Content, string Sha256, InvoiceText Text);
 
-// a charging session as an option in the link dialog
-public sealed class SessionOption
-{
-    public SessionOption(ChargingSession? session, string label, string? otherInvoice)
-    {
-        Session = session;
-        Label = label;
-        OtherInvoice = otherInvoice;
-    }
-    public ChargingSession? Session { get; }
-    public string Label { get; }
-    public string? OtherInvoice { get; }
-}
-
 // a single charging-process line of the invoice, with the match the user decides on
 public sealed class LinkRow : INotifyPropertyChanged
 {

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -6,9 +7,13 @@ using System.Windows.Input;
 using EvChargeTracker.Core.Data;
 using EvChargeTracker.Core.Services;
 using EvChargeTracker.Wpf.Infrastructure;
+using EvChargeTracker.Wpf.Services;
 using Microsoft.EntityFrameworkCore;
 
 namespace EvChargeTracker.Wpf.Dialogs;
+
+/// <summary>A month, quarter or vehicle to print; Value 0 of the vehicle box means all vehicles.</summary>
+public record PrintChoice(int Value, string Name);
 
 public partial class PrintWindow : Window
 {
@@ -175,7 +180,7 @@ public partial class PrintWindow : Window
                         // A missing file or a read or render failure still adds the invoice with
                         // no pages, so the labels stay listed and the print run goes on.
                         pages = file == null ? []
-                            : await InvoiceReader.RenderPagesAsync(file.Value.Data, file.Value.Ext, 150);
+                            : await InvoiceReader.RenderPagesAsync(file.Value.Bytes, file.Value.FileName, 150);
                     }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
                     {

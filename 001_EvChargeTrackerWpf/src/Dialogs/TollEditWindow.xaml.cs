@@ -289,6 +289,14 @@ public partial class TollEditWindow : Window
         ShowReceipt();
     }
 
+    /// <summary>Open and remove are offered only while a receipt is attached.</summary>
+    private void ShowReceipt()
+    {
+        var has = _invoiceId is not null || _newFile is not null;
+        OpenReceiptButton.Visibility = RemoveReceiptButton.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
+        if (!has) ReceiptText.Text = "";
+    }
+
     // — save ————————————————————————————————————————————————————————————————
 
     private static bool TryDate(string text, out DateOnly? day)

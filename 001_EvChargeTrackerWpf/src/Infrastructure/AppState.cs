@@ -11,7 +11,7 @@ public static class AppState
     /// <summary>Whether the app is currently connected to a database.</summary>
     public static bool IsConnected { get; set; }
 
-    public static DatabaseProvider Provider { get; set; } = DatabaseProvider.Sqlite;
+    public static DatabaseProvider Provider { get; set; } = DatabaseProvider.LocalFile;
     public static string ConnectionString { get; set; } = "";
 
     /// <summary>The currently signed-in user; null on the login screen.</summary>
@@ -40,9 +40,9 @@ public static class AppState
     /// </summary>
     public static int TenantId => Tenant?.TenantId ?? 0;
     /// <summary>
-    /// Relies on the TenantRole ordering: any role at or above Member may edit sessions.
+    /// Relies on the TenantRole ordering: any role at or above User may edit sessions.
     /// </summary>
-    public static bool CanEditSessions => Tenant is not null && Tenant.Role >= TenantRole.Member;
+    public static bool CanEditSessions => Tenant is not null && Tenant.Role >= TenantRole.User;
     public static bool CanManageVehicles => Tenant is not null && Tenant.Role == TenantRole.Admin;
 
     /// <summary>

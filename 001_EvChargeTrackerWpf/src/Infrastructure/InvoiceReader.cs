@@ -1,3 +1,4 @@
+using System.IO;
 using Windows.Data.Pdf;
 using Windows.Globalization;
 using Windows.Graphics.Imaging;

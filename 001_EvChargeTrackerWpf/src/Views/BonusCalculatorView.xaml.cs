@@ -1,5 +1,3 @@
-using EvChargeTracker.Wpf.Helpers;
-
 using EvChargeTracker.Core.Models;
 using EvChargeTracker.Core.Services;
 

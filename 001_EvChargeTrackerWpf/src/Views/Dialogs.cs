@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using EvChargeTracker.Core.Services;
-using EvChargeTracker.Core.Storage;
 using Microsoft.Win32;
 
 namespace EvChargeTracker.Wpf.Views;

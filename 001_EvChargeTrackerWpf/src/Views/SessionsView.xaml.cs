@@ -42,7 +42,7 @@ public partial class SessionsView : UserControl
             await using var db = AppState.NewDb();
             // AsNoTracking makes this a read-only query, whatever tracking VisibleSessions sets
             // up.
-            var sessions = await AppState.VisibleSessions(db, tracking: true)
+            var sessions = await AppState.VisibleSessions(db)
                 .AsNoTracking()
                 .Include(s => s.Vehicle)
                 .OrderByDescending(s => s.StartedAt)
@@ -298,11 +298,19 @@ public partial class SessionsView : UserControl
             await using var db = AppState.NewDb();
             // Deleting through VisibleSessions limits the delete to sessions this user can see,
             // and ExecuteDeleteAsync removes the row without loading it first.
-            await AppState.VisibleSessions(db, tracking: false).Where(s => s.Id == row.Id).ExecuteDeleteAsync();
+            await AppState.VisibleSessions(db).Where(s => s.Id == row.Id).ExecuteDeleteAsync();
         }
         catch (Exception ex) { System.Windows.MessageBox.Show(ex.GetBaseException().Message, Loc.T("AppTitle"), MessageBoxButton.OK, MessageBoxImage.Error); }
         // The list is reloaded even after a failed delete, so the grid matches what is in the
         // database.
         await LoadAsync();
     }
+}
+
+/// <summary>Runs the list's print action from a key binding (Ctrl+P).</summary>
+public sealed class PrintCommand(Action print) : ICommand
+{
+    public event EventHandler? CanExecuteChanged { add { } remove { } }
+    public bool CanExecute(object? parameter) => true;
+    public void Execute(object? parameter) => print();
 }

@@ -10,6 +10,11 @@ using EvChargeTracker.Wpf.Infrastructure;
 
 namespace EvChargeTracker.Wpf.Views;
 
+/// <summary>A stored code (theme, session-filter mode) with its shown name.</summary>
+public record ThemeChoice(string Code, string Name);
+
+public record ProviderChoice(DatabaseProvider Provider, string Name);
+
 /// <summary>
 /// Appearance, language, and database connection.
 /// </summary>
@@ -407,13 +412,13 @@ public partial class SettingsView : UserControl
     private void ShowProviderFields()
     {
         // Local and server need entirely different inputs: a path instead of host, port, login
-        var local = _provider == DatabaseProvider.Local;
+        var local = _provider == DatabaseProvider.LocalFile;
         LocalFilePanel.Visibility = local ? Visibility.Visible : Visibility.Collapsed;
         ServerFields.Visibility = local ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private static string ProviderName(DatabaseProvider provider)
-        => provider == DatabaseProvider.Local ? Loc.T("SE_ProviderLocal") : DatabaseProviders.DisplayName(provider);
+        => provider == DatabaseProvider.LocalFile ? Loc.T("SE_ProviderLocal") : DatabaseProviders.DisplayName(provider);
 
     private void LocalFileBrowse_Click(object sender, RoutedEventArgs e)
     {
@@ -504,7 +509,7 @@ public partial class SettingsView : UserControl
         var port = 0;
         // Local profiles skip the port check and store 0. Here 0 is allowed for servers, whereas
         // Connect rejects it except for SqlServer.
-        if (_provider != DatabaseProvider.Local
+        if (_provider != DatabaseProvider.LocalFile
             && (!int.TryParse(PortBox.Text.Trim(), System.Globalization.NumberStyles.None,
                 System.Globalization.CultureInfo.InvariantCulture, out port) || port is < 0 or > 65535))
         {
@@ -541,7 +546,7 @@ public partial class SettingsView : UserControl
         profile.SslMode = SslBox.SelectedItem as string ?? "Prefer";
         profile.SetPassword(PasswordInput.Password);
         // Only local profiles keep a file path; server profiles store an empty one.
-        profile.FilePath = _provider == DatabaseProvider.Local ? LocalFileBox.Text.Trim() : "";
+        profile.FilePath = _provider == DatabaseProvider.LocalFile ? LocalFileBox.Text.Trim() : "";
         settings.Save();
 
         FillProfiles(profile.Name);
@@ -581,7 +586,7 @@ public partial class SettingsView : UserControl
 
     private static string HintFor(DatabaseProvider provider) => provider switch
     {
-        DatabaseProvider.Local => Loc.T("SE_HintLocal"),
+        DatabaseProvider.LocalFile => Loc.T("SE_HintLocal"),
         DatabaseProvider.SqlServer => Loc.T("SE_HintSqlServer"),
         DatabaseProvider.MariaDb => Loc.T("SE_HintMariaDb"),
         _ => ""
@@ -589,7 +594,7 @@ public partial class SettingsView : UserControl
 
     private async void Connect_Click(object sender, RoutedEventArgs e)
     {
-        var local = _provider == DatabaseProvider.Local;
+        var local = _provider == DatabaseProvider.LocalFile;
 
         var port = 0;
         if (!local && (!int.TryParse(PortBox.Text.Trim(), System.Globalization.NumberStyles.None,

@@ -2,7 +2,6 @@ using EvChargeTracker.Core;
 using EvChargeTracker.Core.Services;
 using System.Globalization;
 using System.Windows;
-using static EvChargeTracker.Wpf.Helpers.LocalizationHelper;
 
 namespace EvChargeTracker.Wpf.Views;
 

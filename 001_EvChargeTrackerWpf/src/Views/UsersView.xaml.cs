@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using EvChargeTracker.Core.Models;
-using EvChargeTracker.Wpf.ViewModels;
 
 namespace EvChargeTracker.Wpf.Views;
 
@@ -40,10 +39,10 @@ public class MembershipRow
     public bool IsMember { get; set; }
 
     /// <summary>
-    /// New rows start as Driver, so a user added to a company gets that role unless another is
+    /// New rows start as User, so a user added to a company gets that role unless another is
     /// picked.
     /// </summary>
-    public TenantRole Role { get; set; } = TenantRole.Driver;
+    public TenantRole Role { get; set; } = TenantRole.User;
 
     /// <summary>Whether the user sees every vehicle of this company, or only some.</summary>
     public bool AllVehicles { get; set; } = true;

@@ -21,7 +21,7 @@ public static class Currencies
 /// </summary>
 public static class Money
 {
-    public static string Format(decimal amount, string currency) =>
+    public static string Format(decimal amount, string currency = "EUR") =>
         $"{amount.ToString("N2", CultureInfo.CurrentCulture)} {Symbol(currency)}";
 
     /// <summary>
@@ -69,7 +69,7 @@ public static class Num
 
     /// <summary>Between minDecimals and maxDecimals fractional digits, trailing
     /// zeros trimmed — decimal separator from CurrentCulture.</summary>
-    public static string Format(decimal? value, int maxDecimals, int minDecimals = 0)
+    public static string Format(decimal? value, int maxDecimals = 2, int minDecimals = 0)
     {
         if (value is null) return "";
         // Example: max 3, min 1 gives "0.0##", so 1.5 shows as 1.5 and 1.2345 as 1.235. When min
