@@ -12,6 +12,12 @@ namespace EvChargeTracker.Wpf.Infrastructure;
 /// </summary>
 public record LanguageInfo(string Code, string Name);
 
+/// <summary>The text of a key in XAML: <c>{loc:Loc KEY}</c>.</summary>
+public class LocExtension(string key) : System.Windows.Markup.MarkupExtension
+{
+    public override object ProvideValue(IServiceProvider serviceProvider) => Loc.T(key);
+}
+
 /// <summary>
 /// UI translation by resource key.
 ///
