@@ -53,13 +53,14 @@ public static class Loc
     public static string? GetHeaderKey(DependencyObject element) => (string?)element.GetValue(HeaderKeyProperty);
 
     /// <summary>
-    /// Sets every column's header from its <see cref="HeaderKeyProperty"/> key.
+    /// Sets every column's header from its <see cref="HeaderKeyProperty"/> key, or else from the key
+    /// its header text names.
     /// </summary>
     public static void ApplyHeaders(DataGrid grid)
     {
         foreach (var column in grid.Columns)
         {
-            var key = GetHeaderKey(column);
+            var key = GetHeaderKey(column) ?? column.Header as string;
             // Columns without a key keep whatever header they already have.
             if (!string.IsNullOrEmpty(key)) column.Header = T(key);
         }
