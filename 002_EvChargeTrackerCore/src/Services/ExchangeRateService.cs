@@ -16,6 +16,10 @@ public class ExchangeRateService
 {
     private const string Endpoint = "https://data-api.ecb.europa.eu/service/data/EXR/";
 
+    /// <summary>The address the rates are read from: EVCT_ECB_ENDPOINT when set (a replacement server), else the ECB's.</summary>
+    private static readonly string Source =
+        Environment.GetEnvironmentVariable("EVCT_ECB_ENDPOINT") is { Length: > 0 } other ? other : Endpoint;
+
     /// <summary>Shared per-process HttpClient — avoids socket exhaustion.</summary>
     private static readonly HttpClient Http = CreateClient();
 
@@ -128,7 +132,7 @@ public class ExchangeRateService
         string currency, DateOnly from, DateOnly to, CancellationToken ct)
     {
         // Daily series of the currency against the euro.
-        var url = $"{Endpoint}D.{currency}.EUR.SP00.A" +
+        var url = $"{Source}D.{currency}.EUR.SP00.A" +
                   $"?startPeriod={from:yyyy-MM-dd}&endPeriod={to:yyyy-MM-dd}" +
                   $"&format=csvdata&detail=dataonly";
         using var response = await Http.GetAsync(url, ct);
