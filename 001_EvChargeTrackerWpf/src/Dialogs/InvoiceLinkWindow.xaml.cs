@@ -158,7 +158,7 @@ public partial class InvoiceLinkWindow : Window
             to = DateTime.Today.AddDays(1);
         }
 
-        var pool = await AppState.VisibleSessions(db)
+        var pool = await AppState.VisibleSessions(db, false)
             .AsNoTracking()
             .Include(s => s.Vehicle)
             .Where(s => s.StartedAt >= from && s.StartedAt < to || invoiceId != null && s.InvoiceId == invoiceId)
@@ -566,7 +566,7 @@ public partial class InvoiceLinkWindow : Window
         try
         {
             await using var db = AppState.NewDb();
-            var session = await AppState.VisibleSessions(db).AsNoTracking().Include(s => s.Vehicle)
+            var session = await AppState.VisibleSessions(db, false).AsNoTracking().Include(s => s.Vehicle)
                 .FirstOrDefaultAsync(s => s.Id == newId);
             if (session is null)
             {
@@ -690,7 +690,7 @@ public partial class InvoiceLinkWindow : Window
 
             // Сессии, снятые с этого счёта, освобождаются; выбранные привязываются к нему.
             var ids = linked.Select(r => r.Selected!.Session!.Id).ToList();
-            var sessions = await AppState.VisibleSessions(db)
+            var sessions = await AppState.VisibleSessions(db, false)
                 .Where(s => ids.Contains(s.Id) || _invoiceId != null && s.InvoiceId == _invoiceId)
                 .ToListAsync();
             foreach (var session in sessions.Where(s => !ids.Contains(s.Id)))

@@ -82,9 +82,10 @@ public partial class PrintWindow : Window
         // in XAML, before PartBox exists.
         if (PartBox == null) return;
         // The start month of the current period is kept when the kind changes, so switching from
-        // May to Quarter selects Q2.
-        var (from, _) = Period();
-        FillParts(from.Month);
+        // May to Quarter selects Q2. The box still holds the previous kind's items here: four
+        // quarters or twelve months.
+        var part = (PartBox.SelectedItem as PrintChoice)?.Value ?? 1;
+        FillParts(PartBox.Items.Count == 4 ? (part - 1) * 3 + 1 : part);
         await RebuildAsync();
     }
 
@@ -131,7 +132,7 @@ public partial class PrintWindow : Window
             var vehicleId = (VehicleBox.SelectedItem as PrintChoice)?.Value ?? 0;
 
             await using var db = AppState.NewDb();
-            var sessionQuery = AppState.VisibleSessions(db).AsNoTracking()
+            var sessionQuery = AppState.VisibleSessions(db, false).AsNoTracking()
                 .Include(s => s.Vehicle)
                 .Where(s => s.StartedAt >= from && s.StartedAt < to);
             if (vehicleId != 0) sessionQuery = sessionQuery.Where(s => s.VehicleId == vehicleId);
@@ -142,7 +143,7 @@ public partial class PrintWindow : Window
             // becomes an inclusive last day; for March this gives 1 March to 31 March.
             var firstDay = DateOnly.FromDateTime(from);
             var lastDay = DateOnly.FromDateTime(to.AddDays(-1));
-            var tollQuery = AppState.VisibleTolls(db).AsNoTracking()
+            var tollQuery = AppState.VisibleTolls(db, false).AsNoTracking()
                 .Include(t => t.Vehicle)
                 .Where(t => t.Date >= firstDay && t.Date <= lastDay);
             if (vehicleId != 0) tollQuery = tollQuery.Where(t => t.VehicleId == vehicleId);
