@@ -52,10 +52,11 @@ public class LanguageFileTests
             foreach (Match m in Regex.Matches(code, @"Loc\.(T|F)\(\s*""([A-Za-z0-9_]+)""(?=\s*[,)])"))
                 Use(m.Groups[2].Value, m.Groups[1].Value == "F" ? ArgumentsAfterKey(code, m.Index + m.Length) : 0);
             // keys chosen by a condition, and keys handed to the dialogs' validation messages
-            foreach (Match m in Regex.Matches(code, @"(?:Loc\.[TF]|ShowInvalid|Fail)\([^;()]*?\?\s*""([A-Za-z_]+)""\s*:\s*""([A-Za-z_]+)"""))
+            foreach (Match m in Regex.Matches(code, @"(?:Loc\.([TF])|ShowInvalid|Fail)\([^;()]*?\?\s*""([A-Za-z_]+)""\s*:\s*""([A-Za-z_]+)"""))
             {
-                Use(m.Groups[1].Value);
-                Use(m.Groups[2].Value);
+                var arguments = m.Groups[1].Value == "F" ? ArgumentsAfterKey(code, m.Index + m.Length) : 0;
+                Use(m.Groups[2].Value, arguments);
+                Use(m.Groups[3].Value, arguments);
             }
             foreach (Match m in Regex.Matches(code, @"(?:ShowInvalid|Fail)\(\s*""([A-Za-z0-9_]+)"""))
                 Use(m.Groups[1].Value);

@@ -291,12 +291,15 @@ public partial class InvoiceLinkWindow : Window
 
     /// <summary>
     /// An invoice that bills a period rather than single charges: every session of the period that
-    /// no other invoice holds gets a row, priced at the period's price per kWh.
+    /// no other invoice holds and whose card or network is the issuer gets a row, priced at the
+    /// period's price per kWh.
     /// </summary>
     private void ProposePeriod(RecognizedPeriod period)
     {
         Rows.Clear();
-        foreach (var option in Options.Where(o => o.Session is not null && o.OtherInvoice is null))
+        var issuer = Squash(IssuerBox.Text);
+        foreach (var option in Options.Where(o => o.Session is { } s && o.OtherInvoice is null && issuer.Length > 0
+                     && (Squash(s.CardName) == issuer || Squash(s.NetworkName) == issuer)))
         {
             Rows.Add(new LinkRow(null, period.PricePerKWh) { Selected = option });
         }
