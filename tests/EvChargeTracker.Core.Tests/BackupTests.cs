@@ -31,10 +31,10 @@ public class BackupTests
                 var session = new ChargingSession
                 {
                     VehicleId = vehicle.Id, StartedAt = new DateTime(2026, 3, 2, 18, 30, 0), NetworkId = network.Id, NetworkName = network.Name,
-                    EnergyKWh = 21.5m, PricePerKWhNominal = 0.59m, ChargeCost = 12.69m, SessionFee = 0.5m, Invoice = invoice,
+                    EnergyKWh = 21.5m, PricePerKWhNominal = 0.59m, ChargeCost = 12.69m, SessionFee = 0.5m, Invoice = invoice, Currency = "DKK", EurRate = 7.458612m,
                 };
                 db.Sessions.Add(session);
-                var program = new BonusProgram { TenantId = vehicle.TenantId, Name = "Punkte", Rates = { new BonusRate { ValidFrom = new DateOnly(2026, 1, 1), EuroPerPoint = 0.01m, PointsPerKWh = 1 } } };
+                var program = new BonusProgram { TenantId = vehicle.TenantId, Name = "Punkte", Rates = { new BonusRate { ValidFrom = new DateOnly(2026, 1, 1), EuroPerPoint = 0.012345m, PointsPerKWh = 1 } } };
                 db.BonusPrograms.Add(program);
                 db.Tolls.Add(new TollEntry { VehicleId = vehicle.Id, Kind = TollKind.Vignette, Date = new DateOnly(2026, 3, 1), ValidTo = new DateOnly(2026, 3, 10), Country = "AT", Amount = 12.4m });
                 await db.SaveChangesAsync();
@@ -42,7 +42,7 @@ public class BackupTests
                 await db.SaveChangesAsync();
                 // a gap in the ids, which the restore must keep
                 db.Tolls.Remove(await db.Tolls.SingleAsync());
-                db.Tolls.Add(new TollEntry { VehicleId = vehicle.Id, Date = new DateOnly(2026, 3, 3), Route = "A13", Amount = 11m });
+                db.Tolls.Add(new TollEntry { VehicleId = vehicle.Id, Date = new DateOnly(2026, 3, 3), Route = "A13", Amount = 11m, Currency = "CHF", EurRate = 0.936541m });
                 await db.SaveChangesAsync();
                 await BackupService.ExportAsync(db, file);
             }
@@ -55,6 +55,10 @@ public class BackupTests
             await using var after = target.NewDb();
             Assert.Equal(await Snapshot(before), await Snapshot(after));
             Assert.Equal(2, (await after.Tolls.SingleAsync()).Id);
+            // six-decimal rates and point values come back whole
+            Assert.Equal(7.458612m, (await after.Sessions.SingleAsync()).EurRate);
+            Assert.Equal(0.936541m, (await after.Tolls.SingleAsync()).EurRate);
+            Assert.Equal(0.012345m, (await after.BonusRates.SingleAsync()).EuroPerPoint);
 
             if (provider == TestDatabase.PostgreSql)
             {

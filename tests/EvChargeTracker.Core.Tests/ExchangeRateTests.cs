@@ -40,6 +40,10 @@ public class ExchangeRateTests
         var again = await service.GetTableAsync(db, "GBP", sunday, sunday);
         Assert.Equal(gbp, again.At(sunday));
         Assert.Equal(stored.Count, await db.ExchangeRates.CountAsync(r => r.Currency == "GBP"));
+
+        // a later day of a month already asked for is downloaded too, not taken from an older day
+        Assert.Equal(7.4586m, await service.GetRateAsync(db, "DKK", new DateOnly(2026, 10, 20)));
+        Assert.Equal(7.4758m, await service.GetRateAsync(db, "DKK", new DateOnly(2026, 10, 30)));
     }
 
     [Fact]

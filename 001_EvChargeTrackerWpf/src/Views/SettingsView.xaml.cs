@@ -397,8 +397,9 @@ public partial class SettingsView : UserControl
             return;
         }
 
-        // Swap the default port along – but never overwrite one the user typed themselves
-        if (PortBox.Text.Trim() == DatabaseProviders.DefaultPort(_provider).ToString(System.Globalization.CultureInfo.InvariantCulture))
+        // Swap the default port along – but never overwrite one the user typed themselves. The
+        // local file has no port, so the one shown when leaving it was never the user's choice.
+        if (_provider == DatabaseProvider.LocalFile || PortBox.Text.Trim() == DatabaseProviders.DefaultPort(_provider).ToString(System.Globalization.CultureInfo.InvariantCulture))
         {
             PortBox.Text = DatabaseProviders.DefaultPort(choice.Provider).ToString(System.Globalization.CultureInfo.InvariantCulture);
         }

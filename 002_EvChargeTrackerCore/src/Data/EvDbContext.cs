@@ -97,7 +97,8 @@ public class EvDbContext(DbContextOptions<EvDbContext> options) : DbContext(opti
         });
         b.Entity<ChargingNetwork>().ToTable("charging_networks");
         b.Entity<ChargeCard>().ToTable("charge_cards");
-        b.Entity<ChargingSession>().ToTable("charging_sessions");
+        // Euro rates and point values carry six decimals.
+        b.Entity<ChargingSession>().ToTable("charging_sessions").Property(s => s.EurRate).HasPrecision(12, 6);
         b.Entity<Tariff>(e =>
         {
             e.ToTable("tariffs");
@@ -120,9 +121,9 @@ public class EvDbContext(DbContextOptions<EvDbContext> options) : DbContext(opti
         });
         b.Entity<Invoice>().ToTable("invoices");
         b.Entity<BonusProgram>().ToTable("bonus_programs");
-        b.Entity<BonusRate>().ToTable("bonus_rates");
+        b.Entity<BonusRate>().ToTable("bonus_rates").Property(r => r.EuroPerPoint).HasPrecision(12, 6);
         b.Entity<BonusBooking>().ToTable("bonus_bookings");
-        b.Entity<TollEntry>().ToTable("tolls");
+        b.Entity<TollEntry>().ToTable("tolls").Property(t => t.EurRate).HasPrecision(12, 6);
         b.Entity<ExchangeRate>(e =>
         {
             e.ToTable("exchange_rates");

@@ -96,10 +96,9 @@ public class ExchangeRateService
     private static async Task DownloadOnceAsync(
         EvDbContext db, string currency, DateOnly from, DateOnly to, CancellationToken ct)
     {
-        // The key is currency plus start month, so this runs at most once per process for that
-        // pair, even if it fails. A later call with the same start month but a later end date
-        // downloads nothing.
-        if (!Attempted.Add($"{currency}:{from:yyyy-MM}")) return;
+        // The key is the currency and the whole range, so each range is tried at most once per
+        // process, even if it fails; a later day of the same month is a new range.
+        if (!Attempted.Add($"{currency}:{from:yyyy-MM-dd}:{to:yyyy-MM-dd}")) return;
         try
         {
             var rates = await DownloadAsync(currency, from, to, ct);
