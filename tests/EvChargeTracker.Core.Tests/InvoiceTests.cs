@@ -26,6 +26,12 @@ public class InvoiceTests
         var first = table.Charges[0];
         Assert.Equal((new DateTime(2026, 10, 2, 18, 30, 0), true, new DateTime(2026, 10, 2, 19, 10, 0)), (first.Start, first.HasTime, first.End));
         Assert.Equal((21.5m, 0.59m, 12.69m, "DE*EBW*E1234567"), (first.EnergyKWh, first.PricePerKWh, first.Amount, first.ChargePointId));
+        // a table without an amount column: the two-decimal energy is not the amount
+        var noAmount = Assert.Single(InvoiceParser.Parse("""
+            Start Ende kWh Preis/kWh
+            02.10.2026 18:30 02.10.2026 19:10 21,50 0,5900 DE*EBW*E1234567
+            """, Issuers).Charges);
+        Assert.Equal((21.5m, 0.59m, null), (noAmount.EnergyKWh, noAmount.PricePerKWh, noAmount.Amount));
 
         var blocks = InvoiceParser.Parse("""
             Shell Recharge

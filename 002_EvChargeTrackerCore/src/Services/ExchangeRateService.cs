@@ -98,7 +98,9 @@ public class ExchangeRateService
     {
         // The key is the currency and the whole range, so each range is tried at most once per
         // process, even if it fails; a later day of the same month is a new range.
-        if (!Attempted.Add($"{currency}:{from:yyyy-MM-dd}:{to:yyyy-MM-dd}")) return;
+        // The set is shared by every caller in the process, so it is only touched under its lock.
+        lock (Attempted)
+            if (!Attempted.Add($"{currency}:{from:yyyy-MM-dd}:{to:yyyy-MM-dd}")) return;
         try
         {
             var rates = await DownloadAsync(currency, from, to, ct);
@@ -123,7 +125,10 @@ public class ExchangeRateService
         }
         catch
         {
-            // Network/parse failure → fall back to whatever is stored.
+            // Network/parse/save failure → fall back to whatever is stored. Rates that were not
+            // saved are let go, so the caller's next save does not try them again.
+            foreach (var entry in db.ChangeTracker.Entries<ExchangeRate>().Where(e => e.State == EntityState.Added).ToList())
+                entry.State = EntityState.Detached;
         }
     }
 

@@ -272,7 +272,7 @@ public static class InvoiceParser
         var end = ReadDateTime(m.Groups["e"].Value).Item1;
 
         // The columns are told apart by their decimals: the first number is the energy, the first
-        // later one with three or more decimals is the price per kWh, and the last one with
+        // later one with three or more decimals is the price per kWh, and the last later one with
         // exactly two decimals is the amount. For "12,345 0,5900 7,28", that gives 12.345 kWh,
         // 0.59 per kWh and 7.28.
         var numbers = ColumnNumberRx.Matches(m.Groups["rest"].Value).Select(n => n.Value).ToList();
@@ -280,7 +280,7 @@ public static class InvoiceParser
         var price = numbers.Skip(1).Where(f => Decimals(f) >= 3).Select(Num.Parse).FirstOrDefault();
         // With only one number in the row there is no amount, because that number is already the
         // energy.
-        var amount = numbers.Count > 1 ? numbers.Where(f => Decimals(f) == 2).Select(Num.Parse).LastOrDefault() : null;
+        var amount = numbers.Count > 1 ? numbers.Skip(1).Where(f => Decimals(f) == 2).Select(Num.Parse).LastOrDefault() : null;
 
         var ev = EvseRx.Match(lines[i]);
         string? id = ev is { Success: true } ? ev.Groups["id"].Value : null;
