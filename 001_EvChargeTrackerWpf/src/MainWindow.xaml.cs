@@ -193,7 +193,14 @@ public partial class MainWindow : Window
             await using var db = AppState.NewDb();
             vehicles = await AppState.VisibleVehicles(db).AsNoTracking().Where(v => v.IsActive).OrderBy(v => v.Name).ToListAsync();
         }
-        catch (Exception) { return; }
+        catch (Exception ex)
+        {
+            // The previous tenant's vehicles must not stay selectable.
+            VehicleBox.ItemsSource = null;
+            AppState.VehicleId = null;
+            MessageBox.Show(ex.GetBaseException().Message, Loc.T("AppTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
 
         var choices = new List<VehicleChoice> { new(null, Loc.T("AllVehicles")) };
         choices.AddRange(vehicles.Select(v => new VehicleChoice(v.Id, v.DisplayName)));
@@ -322,7 +329,11 @@ public partial class MainWindow : Window
                 TenantBox.SelectedItem = current;
                 _fillingLists = false;
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                _fillingLists = false;
+                MessageBox.Show(ex.GetBaseException().Message, Loc.T("AppTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
         await LoadVehiclesAsync();
         ApplyRights();

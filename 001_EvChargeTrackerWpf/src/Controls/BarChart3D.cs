@@ -101,7 +101,8 @@ public class BarChart3D : FrameworkElement
             double y = Math.Round(Y(value)) + 0.5;
             dc.DrawLine(cage, new Point(plot.Left, y), new Point(plot.Left + DepthX, y - DepthY));          // parallelogram side-flip leg
             dc.DrawLine(cage, new Point(plot.Left + DepthX, y - DepthY), new Point(plot.Right + DepthX, y - DepthY)); // back-wall bottom edge
-            FormattedText label = ChartDrawing.Text(this, (value.ToString("N0", CultureInfo.CurrentCulture) + " " + _unit).Trim(), mutedBrush, 11);
+            // A step below 1 (0.5, 0.2, 0.05 …) needs as many decimals as the step has.
+            FormattedText label = ChartDrawing.Text(this, (value.ToString(step < 1 ? "N" + Math.Ceiling(-Math.Log10(step)) : "N0", CultureInfo.CurrentCulture) + " " + _unit).Trim(), mutedBrush, 11);
             dc.DrawText(label, new Point(plot.Left - label.Width - 8, y - label.Height / 2));
         }
 

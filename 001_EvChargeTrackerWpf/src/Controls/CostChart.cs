@@ -70,7 +70,8 @@ public class CostChart : FrameworkElement
         {
             double y = Math.Round(Y(value)) + 0.5;
             dc.DrawLine(gridPen, new Point(plot.Left, y), new Point(plot.Right, y));
-            FormattedText label = Text(value.ToString("N0", CultureInfo.CurrentCulture) + " " + _currency, AxisBrush, 11);
+            // A step below 1 (0.5, 0.2 …) needs as many decimals as the step has.
+            FormattedText label = Text(value.ToString(step < 1 ? "N" + Math.Ceiling(-Math.Log10(step)) : "N0", CultureInfo.CurrentCulture) + " " + _currency, AxisBrush, 11);
             dc.DrawText(label, new Point(plot.Left - label.Width - 8, y - label.Height / 2));
         }
 

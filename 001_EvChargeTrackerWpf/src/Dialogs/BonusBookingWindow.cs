@@ -51,6 +51,11 @@ public partial class BonusBookingWindow : Window
                 booking = await db.BonusBookings.AsNoTracking()
                     .FirstOrDefaultAsync(b => b.Id == id && b.BonusProgramId == _program.Id);
             }
+            catch (Exception ex)
+            {
+                ErrorText.Text = ex.GetBaseException().Message;
+                return;
+            }
             finally { await db.DisposeAsync(); }
         }
 

@@ -119,9 +119,9 @@ public partial class BonusProgramWindow : Window
         if (ExpiryExampleText is null ||
             ExpiryRoundingBox?.SelectedItem is not RoundingChoice choice) return;
         decimal? months = Num.Parse(ExpiryMonthsBox.Text);
-        // An empty box shows the no-expiry hint; text that is invalid or not positive clears the
-        // example instead.
-        if (months is null or <= 0)
+        // An empty box shows the no-expiry hint; text that is invalid, not positive or above the
+        // 600 months that saving allows clears the example instead.
+        if (months is null or <= 0 or > 600)
         {
             ExpiryExampleText.Text = ExpiryMonthsBox.Text.Trim().Length == 0
                                      ? Loc.T("BO_NoExpiry")

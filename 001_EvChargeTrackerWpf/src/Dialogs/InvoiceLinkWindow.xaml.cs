@@ -428,6 +428,10 @@ public partial class InvoiceLinkWindow : Window
                     entry = await db.PriceEntries.Include(p => p.Versions)
                         .FirstOrDefaultAsync(p => p.Id == listed.Id);
                 }
+                // Proposals for one scope that no entry covers share the entry the first of them
+                // adds, so each further price becomes a version of it.
+                entry ??= db.PriceEntries.Local.FirstOrDefault(p => db.Entry(p).State == EntityState.Added
+                    && p.NetworkId == proposal.NetworkId && p.CardId == proposal.CardId && p.Connector == proposal.Connector);
                 if (entry is null)
                 {
                     entry = new PriceEntry { NetworkId = proposal.NetworkId, CardId = proposal.CardId,

@@ -287,10 +287,14 @@ public partial class PriceListWindow : Window
         if (MessageBox.Show(Loc.T("M_ConfirmDelete"), Loc.T("AppTitle"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
             return;
         var item = _current;
-        // An entry with Id 0 has never been saved, so it is only detached; removing it would queue
-        // a delete for a row that does not exist.
+        // An entry with Id 0 has never been saved, so it and its versions are only detached;
+        // removing it would queue a delete for a row that does not exist.
         if (item.Entity.Id == 0)
+        {
+            foreach (var version in item.Entity.Versions)
+                _db.Entry(version).State = EntityState.Detached;
             _db.Entry(item.Entity).State = EntityState.Detached;
+        }
         else
             _db.PriceEntries.Remove(item.Entity);
         // The selection handler is skipped because the deleted entry must not be committed.

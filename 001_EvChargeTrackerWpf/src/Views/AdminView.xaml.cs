@@ -328,10 +328,16 @@ public partial class AdminView : UserControl
         // Grid edits are committed first so half-edited cells reach the bound objects before they
         // are validated and saved.
         CommitGrids();
+        // A saved tenant whose name was cleared stops the save; removing it would delete it.
+        if (_tenants.Any(t => t.Id != 0 && string.IsNullOrWhiteSpace(t.Name)))
+        {
+            ShowStatus(Loc.F("M_Invalid", Loc.T("Name")), true);
+            return false;
+        }
         // A half-typed never-saved row has neither name nor membership — it
         // would fail the write and block everything else; it was never saved,
         // so removing it loses nothing.
-        foreach (var t in _tenants.Where(t => string.IsNullOrWhiteSpace(t.Name)).ToList())
+        foreach (var t in _tenants.Where(t => t.Id == 0 && string.IsNullOrWhiteSpace(t.Name)).ToList())
             _tenants.Remove(t);
         if (!CommitUser()) return false;
 

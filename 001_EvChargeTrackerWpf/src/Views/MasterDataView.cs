@@ -171,10 +171,15 @@ public partial class MasterDataView : UserControl
     {
         if (_db is null) return;
         CommitEdits();
-        // Редовете без име не се записват – премахват се преди записа
-        foreach (var v in _vehicles.Where(v => string.IsNullOrWhiteSpace(v.Name)).ToList()) _vehicles.Remove(v);
-        foreach (var n in _networks.Where(n => string.IsNullOrWhiteSpace(n.Name)).ToList()) _networks.Remove(n);
-        foreach (var c in _cards.Where(c => string.IsNullOrWhiteSpace(c.Name)).ToList()) _cards.Remove(c);
+        // A saved row whose name was cleared stops the save; removing it would delete it.
+        if (_vehicles.Any(v => v.Id != 0 && string.IsNullOrWhiteSpace(v.Name))
+            || _networks.Any(n => n.Id != 0 && string.IsNullOrWhiteSpace(n.Name))
+            || _cards.Any(c => c.Id != 0 && string.IsNullOrWhiteSpace(c.Name)))
+        { ShowStatus(Infrastructure.Loc.F("M_Invalid", Infrastructure.Loc.T("Name")), true); return; }
+        // New rows without a name are not saved – they are removed before the save
+        foreach (var v in _vehicles.Where(v => v.Id == 0 && string.IsNullOrWhiteSpace(v.Name)).ToList()) _vehicles.Remove(v);
+        foreach (var n in _networks.Where(n => n.Id == 0 && string.IsNullOrWhiteSpace(n.Name)).ToList()) _networks.Remove(n);
+        foreach (var c in _cards.Where(c => c.Id == 0 && string.IsNullOrWhiteSpace(c.Name)).ToList()) _cards.Remove(c);
         try
         {
             await _db.SaveChangesAsync();

@@ -23,6 +23,9 @@ public partial class TariffView : UserControl
     /// </summary>
     private bool _ready;
 
+    /// <summary>Number of the newest compute; an older one that finishes later shows nothing.</summary>
+    private int _compute;
+
     public TariffView()
     {
         InitializeComponent();
@@ -39,8 +42,8 @@ public partial class TariffView : UserControl
         Unloaded += (_, _) => AppState.VehicleChanged -= OnVehicleChanged;
     }
 
-    /// <summary>The selected tariff set belongs to the closed vehicle's database and must
-    /// never carry over to another one — rebuild the filters on every switch.</summary>
+    /// <summary>The cards and years come from the vehicle's sessions, so the filters are rebuilt
+    /// on every switch; the tariffs are shared by all vehicles and keep their pick.</summary>
     private async void OnVehicleChanged() => await InitAsync();
 
     private async void Filter_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -134,6 +137,7 @@ public partial class TariffView : UserControl
     /// <summary>Loads the chosen year's sessions + bonuses and recomputes.</summary>
     private async Task ComputeAsync()
     {
+        var run = ++_compute;
         // Any empty filter, for example when there are no active tariffs, clears the chart and the
         // table instead of computing.
         if (TariffABox.SelectedItem is not Core.Models.Tariff tariffA ||
@@ -193,7 +197,8 @@ public partial class TariffView : UserControl
                 }
             }
         }
-        catch (Exception ex) { VerdictText.Text = ex.GetBaseException().Message; return; }
+        catch (Exception ex) { if (run == _compute) VerdictText.Text = ex.GetBaseException().Message; return; }
+        if (run != _compute) return;
 
         var r = TariffComparisonService.Compare(tariffA, tariffB, sessions, year, month.Month, bonusByMonth);
 

@@ -82,6 +82,8 @@ public partial class TollView : UserControl
         catch (Exception ex)
         {
             MessageBox.Show(ex.GetBaseException().Message, Loc.T("AppTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
+            // The filters keep working on the list already shown.
+            _ready = true;
             return;
         }
 
