@@ -7,7 +7,7 @@ namespace EvChargeTracker.Core.Tests;
 /// <summary>Every text key the WPF sources ask for stands in Languages/de.json, with the placeholders its call passes.</summary>
 public class LanguageFileTests
 {
-    private static readonly string Wpf = Path.Combine(FindRoot(), "001_EvChargeTrackerWpf", "src");
+    private static readonly string Wpf = Path.Combine(FindRoot(), "src", "EvChargeTracker.Wpf");
 
     private static string FindRoot()
     {
