@@ -1,4 +1,3 @@
-using Microsoft.EntityFrameworkCore;
 using EvChargeTracker.Core.Models;
 
 namespace EvChargeTracker.Core.Services;
