@@ -25,7 +25,7 @@ public static class DbSeeder
     {
         // The "Seeded" marker makes this run once; deleting that row would seed the networks and
         // cards again.
-        if (await db.Settings.AnyAsync(s => s.Key == "Seeded", ct)) return;
+        if (await db.Settings.AnyAsync(s => s.Key == SettingKeys.Seeded, ct)) return;
 
         var networks = Networks.Select(n => new ChargingNetwork { Name = n }).ToList();
         db.Networks.AddRange(networks);
@@ -59,10 +59,10 @@ public static class DbSeeder
             Versions = { new TariffVersion { ValidFrom = day, MonthlyFee = 0m, PricePerKWh = 0.50m } },
         });
 
-        db.Settings.Add(new AppSetting { Key = "BaseCurrency", Value = "EUR" });
+        db.Settings.Add(new AppSetting { Key = SettingKeys.BaseCurrency, Value = "EUR" });
         // Added in the same SaveChangesAsync as the data, so a failed save leaves no marker and
         // seeding runs again.
-        db.Settings.Add(new AppSetting { Key = "Seeded", Value = "1" });
+        db.Settings.Add(new AppSetting { Key = SettingKeys.Seeded, Value = "1" });
         await db.SaveChangesAsync(ct);
     }
 }

@@ -19,12 +19,6 @@ public static partial class SchemaUpdater
     public const int BaselineVersion = 5;
 
     /// <summary>
-    /// Only resource names matching StepName are treated as steps; this prefix is not read by the
-    /// shown code.
-    /// </summary>
-    private const string ResourcePrefix = "Upgrades.";
-
-    /// <summary>
     /// Versions are exactly three digits, so v006 parses to 6; a v6 or v1000 resource is silently
     /// ignored rather than treated as a step.
     /// </summary>
@@ -103,7 +97,7 @@ public static partial class SchemaUpdater
 
     private static async Task<int?> ReadVersionAsync(EvDbContext db, CancellationToken ct)
     {
-        var stored = await db.Settings.AsNoTracking().Where(s => s.Key == "SchemaVersion").Select(s => s.Value).FirstOrDefaultAsync(ct);
+        var stored = await db.Settings.AsNoTracking().Where(s => s.Key == SettingKeys.SchemaVersion).Select(s => s.Value).FirstOrDefaultAsync(ct);
         // NumberStyles.None rejects signs, spaces and separators, so "-1" or " 7" read as
         // unstamped.
         return int.TryParse(stored, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null;
@@ -112,8 +106,8 @@ public static partial class SchemaUpdater
     private static async Task WriteVersionAsync(EvDbContext db, int version, CancellationToken ct)
     {
         var value = version.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        var setting = await db.Settings.FirstOrDefaultAsync(s => s.Key == "SchemaVersion", ct);
-        if (setting is null) db.Settings.Add(new AppSetting { Key = "SchemaVersion", Value = value });
+        var setting = await db.Settings.FirstOrDefaultAsync(s => s.Key == SettingKeys.SchemaVersion, ct);
+        if (setting is null) db.Settings.Add(new AppSetting { Key = SettingKeys.SchemaVersion, Value = value });
         else setting.Value = value;
         await db.SaveChangesAsync(ct);
         // Clearing the tracker keeps the settings row from going stale across the raw SQL steps

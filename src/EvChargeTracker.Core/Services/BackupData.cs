@@ -64,7 +64,7 @@ public class BackupFile
 /// <summary>
 /// Outcome of a restore.
 /// </summary>
-public record RestoreResult(int FilesToStore, int FilesToDatabase, int FilesMissing, string StorePath, bool StoreReachable);
+public record RestoreResult(int FilesToStore, int FilesToDatabase, int FilesMissing, string? StorePath, bool StoreReachable);
 
 /// <summary>What sits in a backup file without restoring it.</summary>
 public record BackupSummary(DateTime CreatedAt, int Tenants, int Users, int Vehicles, int Sessions,

@@ -117,7 +117,7 @@ public static class BackupService
             ?? throw new InvalidDataException("empty backup file");
         // Only format 1 is accepted. A file with no users or no tenants is refused before a
         // restore could wipe the database with it.
-        if (data.Format != 1)
+        if (data.Format != BackupData.CurrentFormat)
             throw new InvalidDataException($"unknown backup format {data.Format}");
         // Checked here and not in RestoreAsync, so data passed to RestoreAsync directly skips this
         // check.
@@ -171,7 +171,7 @@ public static class BackupService
         var stored = data.Invoices.Where(i => !string.IsNullOrEmpty(i.StoragePath)).ToList();
         // The store root is taken from the backup's settings, not from the current database,
         // because those are the settings that will be in force after the restore.
-        var root = data.Settings.FirstOrDefault(s => s.Key == "InvoiceStorePath")?.Value?.Trim();
+        var root = data.Settings.FirstOrDefault(s => s.Key == SettingKeys.InvoiceStorePath)?.Value?.Trim();
         if (string.IsNullOrEmpty(root)) root = null;
 
         // The reported root and reachable flag here only show whether a root is set. With nothing
@@ -231,7 +231,7 @@ public static class BackupService
 
     // ----------------------------------------------------------- restore ---
 
-    /// <summary>
+    /// <remarks>
     /// Replaces the contents of the database with what a backup holds.
     ///
     /// Everything is removed first, so the result is exactly the backup and not
@@ -239,7 +239,7 @@ public static class BackupService
     /// tenant first would be refused, since tariffs and sessions still point at
     /// it. The whole thing runs in one transaction, so a failure puts the
     /// previous contents back rather than leaving them half-replaced.
-    /// </summary>
+    /// </remarks>
     /// <summary>
     /// Puts a backup's documents back and replaces the database with the
     /// backup's records. The two halves are reported together - which documents
@@ -310,13 +310,13 @@ public static class BackupService
             await InsertAsync(db, data.ExchangeRates, null, ct);
             // Any SchemaVersion in the backup is dropped here, so that only the single row added
             // below exists.
-            await InsertAsync(db, data.Settings.Where(s => s.Key != "SchemaVersion").ToList(), null, ct);
+            await InsertAsync(db, data.Settings.Where(s => s.Key != SettingKeys.SchemaVersion).ToList(), null, ct);
 
             // The stored schema version is replaced with the one this build
             // knows, written raw like the other settings.
             await InsertAsync(db, new List<AppSetting>
             {
-                new() { Key = "SchemaVersion", Value = SchemaUpdater.CurrentVersion.ToString(System.Globalization.CultureInfo.InvariantCulture) },
+                new() { Key = SettingKeys.SchemaVersion, Value = SchemaUpdater.CurrentVersion.ToString(System.Globalization.CultureInfo.InvariantCulture) },
             }, null, ct);
 
             if (db.Database.IsNpgsql())

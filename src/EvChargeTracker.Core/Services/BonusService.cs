@@ -5,15 +5,15 @@ namespace EvChargeTracker.Core.Services;
 /// <summary>
 /// Pure logic behind the customer loyalty programmes: the euro value of a single booking, the
 /// balance of a programme on a given day, the credit list, expiry defaults and the retroactive
-/// calculation. Kept EF-free so the rules can be unit-tested on their own; <see cref="BonusApi"/>
-/// only does the database access around it.
+/// calculation. Kept EF-free so the rules can be unit-tested on their own; the app's bonus pages
+/// only do the database access around it.
 /// </summary>
 public static class BonusService
 {
     /// <summary>The rate that applied on a given day: the most recent entry whose ValidFrom is on or before it.</summary>
-    public static BonusRate RateAt(IEnumerable<BonusRate> rates, DateOnly day)
+    public static BonusRate? RateAt(IEnumerable<BonusRate> rates, DateOnly day)
     {
-        BonusRate applicable = null;
+        BonusRate? applicable = null;
         // The rates are sorted first, so the input order does not matter. The loop stops at the
         // first future rate. If none started by that day, the result is null.
         foreach (var rate in rates.OrderBy(r => r.ValidFrom))
@@ -50,7 +50,7 @@ public static class BonusService
     /// <summary>
     /// Balance of the programme on a given day: the credits booked up to and including that day,
     /// less the redemptions. Expired credits are not removed automatically – expiry is an agreed
-    /// booking (a redemption at the end of the expiry month, <see cref="Plugins.Bonus.BonusBalances"/>),
+    /// booking (a redemption at the end of the expiry month, <see cref="BonusBookingKind.Expired"/>),
     /// which is how CRM_Bonus handled it.
     /// </summary>
     public static BonusBalance Balance(BonusProgram program, DateOnly day)

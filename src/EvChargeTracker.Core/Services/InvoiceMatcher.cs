@@ -2,11 +2,11 @@ using EvChargeTracker.Core.Models;
 
 namespace EvChargeTracker.Core.Services;
 
-/// <summary>One charge recognised on an invoice, and the profiler session it was matched to (if any).</summary>
+/// <summary>One charge recognised on an invoice, and the charging session it was matched to (if any).</summary>
 public sealed record ChargeMatch(RecognizedCharge Charge, ChargingSession? Session, double? Score);
 
 /// <summary>
-/// Ties the charging cost lines on an invoice to the profiler's own charging sessions, so a new invoice can be
+/// Ties the charging cost lines on an invoice to the app's own charging sessions, so a new invoice can be
 /// merged with — and instantly enriched by — the final session snapshot.
 /// <para>
 /// Matching needs no battery mileage data (SoC and mileage are never on the invoice): the charge point identifier,
@@ -65,7 +65,7 @@ public static class InvoiceMatcher
     }
 
     /// <summary>
-    /// How well an invoice charge matches a profiler session: a score lower is better, or null when the
+    /// How well an invoice charge matches a charging session: a score lower is better, or null when the
     /// two clearly cannot be the same charge.
     /// </summary>
     public static double? Score(RecognizedCharge charge, ChargingSession session, string? issuer)
@@ -78,7 +78,7 @@ public static class InvoiceMatcher
         // Only calendar dates are compared here, so 23:50 and 00:10 on the next day count as one
         // day apart and still pass.
         var days = Math.Abs((session.StartedAt.Date - start.Date).TotalDays);
-        // the profiler and the invoice observe the same start time, give or take the token refresh and the
+        // the app and the invoice observe the same start time, give or take the token refresh and the
         // invoicing provider's clock — days apart is a different charge, even at the same charge point
         if (days > 1)
         {

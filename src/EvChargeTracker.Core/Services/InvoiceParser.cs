@@ -12,8 +12,6 @@ public static class InvoiceParser
 {
     private const RegexOptions Opt = RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant;
     private const RegexOptions OptI = RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant;
-    private const string NumberPattern = @"\d{1,4}(?:[.,]\d{1,4})?";
-    private const string AmountPattern = @"-?\d{1,3}(?:[.\s]\d{3})*,\d{2}|-?\d+\.\d{2}";
 
     private static readonly Regex DateRx = new(
         @"(?<!\d)(?<d>[0-3]?\d)(?<s>[./])(?<m>[01]?\d)\k<s>(?<y>\d{4}|\d{2})(?!\d|[.,/]\d)" +

@@ -22,19 +22,19 @@ public static class InvoiceStore
     public static async Task<string?> RootAsync(EvDbContext db, CancellationToken ct = default)
     {
         // A blank or whitespace value means no store is set, and the database holds the files.
-        var path = await db.Settings.AsNoTracking().Where(s => s.Key == "InvoiceStorePath").Select(s => s.Value).FirstOrDefaultAsync(ct);
+        var path = await db.Settings.AsNoTracking().Where(s => s.Key == SettingKeys.InvoiceStorePath).Select(s => s.Value).FirstOrDefaultAsync(ct);
         return string.IsNullOrWhiteSpace(path) ? null : path.Trim();
     }
 
     public static async Task SetRootAsync(EvDbContext db, string? root, CancellationToken ct = default)
     {
-        var setting = await db.Settings.FirstOrDefaultAsync(s => s.Key == "InvoiceStorePath", ct);
+        var setting = await db.Settings.FirstOrDefaultAsync(s => s.Key == SettingKeys.InvoiceStorePath, ct);
         // Clearing the root stores an empty string rather than deleting the row. RootAsync reads
         // that back as null.
         var path = root?.Trim() ?? "";
         if (setting is null)
         {
-            db.Settings.Add(new AppSetting { Key = "InvoiceStorePath", Value = path });
+            db.Settings.Add(new AppSetting { Key = SettingKeys.InvoiceStorePath, Value = path });
         }
         else
         {

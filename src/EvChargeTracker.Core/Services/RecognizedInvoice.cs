@@ -39,13 +39,13 @@ public sealed record RecognizedCharge
     /// <summary>"Power" € per kWh — the session's energy price, taken from an invoice.</summary>
     public decimal? PricePerKWh { get; init; }
 
-    public string Connector { get; init; }
+    public string? Connector { get; init; }
 
     /// <summary>
     /// Null when the source names no charge point; SourceText stays the field for tying a session
     /// back to its invoice or charger.
     /// </summary>
-    public string ChargePointId { get; init; }
+    public string? ChargePointId { get; init; }
 
     /// <summary>Invoice id or charger id the session belongs to (for display / round-checking).</summary>
     public string SourceText { get; init; } = "";
@@ -79,8 +79,8 @@ public sealed class RecognizedPeriod
 /// </summary>
 public sealed class RecognizedInvoice
 {
-    public string Issuer { get; init; }
-    public string InvoiceNumber { get; init; }
+    public string? Issuer { get; init; }
+    public string? InvoiceNumber { get; init; }
     public DateOnly? InvoiceDate { get; init; }
     /// <summary>
     /// Null when no total was recognized.
@@ -90,7 +90,7 @@ public sealed class RecognizedInvoice
     /// <summary>
     /// Period and per-period pricing the issuer prints up-front, when recognized.
     /// </summary>
-    public RecognizedPeriod Period { get; init; }
+    public RecognizedPeriod? Period { get; init; }
 
     /// <summary>
     /// Starts empty rather than null, so an invoice with no recognized sessions yields an empty
