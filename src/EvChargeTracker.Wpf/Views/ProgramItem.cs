@@ -1,5 +1,4 @@
 using EvChargeTracker.Core.Models;
-using EvChargeTracker.Core.Services;
 
 namespace EvChargeTracker.Wpf.Views;
 

@@ -1,9 +1,5 @@
-using System.Windows;
-using System.Windows.Controls;
-using EvChargeTracker.Core.Services;
-using Microsoft.Win32;
-
 namespace EvChargeTracker.Wpf.Views;
+
 /// <summary>
 /// Month is the number behind each choice and Name is the text the dialog shows for it.
 /// </summary>

@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Controls;
 using EvChargeTracker.Core.Models;
 
 namespace EvChargeTracker.Wpf.Views;

@@ -1,12 +1,9 @@
-using EvChargeTracker.Core.Models;
 using EvChargeTracker.Core.Services;
 using EvChargeTracker.Wpf.Infrastructure;
-using Microsoft.Win32;
 using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace EvChargeTracker.Wpf.Dialogs;

@@ -1,9 +1,4 @@
-using EvChargeTracker.Core;
-using EvChargeTracker.Core.Data;
 using EvChargeTracker.Core.Models;
-using EvChargeTracker.Wpf.Infrastructure;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Win32;
 
 namespace EvChargeTracker.Wpf.Dialogs;
 

@@ -1,7 +1,4 @@
-using EvChargeTracker.Core;
 using EvChargeTracker.Core.Services;
-using System.Globalization;
-using System.Windows;
 
 namespace EvChargeTracker.Wpf.Views;
 
