@@ -40,7 +40,7 @@ public static class BackupService
 
     public static async Task<BackupData> CollectAsync(EvDbContext db, CancellationToken ct = default)
     {
-        var data = new BackupData
+        return new BackupData
         {
             CreatedAt = DateTime.Now,
 
@@ -69,7 +69,6 @@ public static class BackupService
 
             Settings = await db.Settings.AsNoTracking().ToListAsync(ct),
         };
-        return data;
     }
 
     // --------------------------------------------------------- write / read

@@ -695,8 +695,8 @@ public static class InvoiceParser
                     return new DateOnly(year, month, day);
             }
         // Otherwise the first plain numeric date among the first lines
-        var d2 = lines.Take(15).FirstOrDefault(l => DateRx.IsMatch(l) && !StartLabelRx.IsMatch(l) && !EndLabelRx.IsMatch(l) && !RangeRx.IsMatch(l) && !HeaderLineRx.IsMatch(l));
-        return d2 != null ? ParseDate(DateRx.Match(d2).Value) : null;
+        var dateLine = lines.Take(15).FirstOrDefault(l => DateRx.IsMatch(l) && !StartLabelRx.IsMatch(l) && !EndLabelRx.IsMatch(l) && !RangeRx.IsMatch(l) && !HeaderLineRx.IsMatch(l));
+        return dateLine != null ? ParseDate(DateRx.Match(dateLine).Value) : null;
     }
 
     private static int MonthOf(string name)
@@ -813,10 +813,10 @@ public static class InvoiceParser
             hasTime = true;
         }
         // A labelled end time earlier than the start falls on the next day
-        if (start is { } s2 && end == null && hasTime &&
+        if (start is { } started && end == null && hasTime &&
             lines.Select(l => EndTimeRx.Match(l)).FirstOrDefault(m => m.Success) is { } et)
         {
-            var e = s2.Date.AddHours(int.Parse(et.Groups["h"].Value, CultureInfo.InvariantCulture)).AddMinutes(int.Parse(et.Groups["min"].Value, CultureInfo.InvariantCulture));
+            var e = started.Date.AddHours(int.Parse(et.Groups["h"].Value, CultureInfo.InvariantCulture)).AddMinutes(int.Parse(et.Groups["min"].Value, CultureInfo.InvariantCulture));
             // Example: a start at 23:40 and "00:25 (Ende)" gives an end at 00:25 on the next day.
             end = e.TimeOfDay < start.Value.TimeOfDay ? e.AddDays(1) : e;
         }
