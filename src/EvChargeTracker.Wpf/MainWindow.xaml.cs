@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
 using EvChargeTracker.Core.Data;
+using EvChargeTracker.Core.Models;
 using EvChargeTracker.Core.Services;
 using EvChargeTracker.Wpf.Dialogs;
 using EvChargeTracker.Wpf.Infrastructure;
@@ -60,7 +61,7 @@ public partial class MainWindow : Window
                 await SchemaUpdater.ApplyAsync(db, created);
                 await DbSeeder.SeedAsync(db);
                 var stored = await db.Settings.AsNoTracking()
-                                          .Where(s => s.Key == "BaseCurrency")
+                                          .Where(s => s.Key == SettingKeys.BaseCurrency)
                                           .Select(s => s.Value).FirstOrDefaultAsync();
                 // A missing or unsupported stored currency falls back to EUR, so a bad Settings
                 // row cannot stop the connection.
@@ -146,7 +147,7 @@ public partial class MainWindow : Window
         await SignInAsync();
     }
 
-    //                                              tenants / vehicles
+    // ===== tenants / vehicles =====
 
     private void FillTenants()
     {
@@ -187,7 +188,7 @@ public partial class MainWindow : Window
             VehicleBox.ItemsSource = null;
             return;
         }
-        List<Core.Models.Vehicle> vehicles;
+        List<Vehicle> vehicles;
         try
         {
             await using var db = AppState.NewDb();
@@ -224,7 +225,7 @@ public partial class MainWindow : Window
         AppState.RaiseVehicleChanged();
     }
 
-    //                                              rights / navigation
+    // ===== rights / navigation =====
 
     private void ApplyRights()
     {

@@ -108,7 +108,7 @@ public static class InvoiceStore
     /// Removes an invoice file from the store.
     /// Callers decide when removal is safe (another invoice may still reference the file).
     /// </summary>
-    public static void TryDelete(string? root, string relative)
+    public static void TryDelete(string? root, string? relative)
     {
         if (root is null || string.IsNullOrEmpty(relative))
         {

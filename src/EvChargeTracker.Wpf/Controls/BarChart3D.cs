@@ -148,8 +148,8 @@ public class BarChart3D : FrameworkElement
                 if (inBarLabels)
                 {
                     FormattedText value = ChartDrawing.Text(this, bar.Value.ToString("N2", CultureInfo.CurrentCulture), textBrush, 11);
-                    double x2 = x + (barWidth + DepthX - value.Width) / 2; // centre on front+side, nudged up-right
-                    dc.DrawText(value, new Point(x2, valueTop - DepthY - value.Height - 2));
+                    double labelX = x + (barWidth + DepthX - value.Width) / 2; // centre on front+side, nudged up-right
+                    dc.DrawText(value, new Point(labelX, valueTop - DepthY - value.Height - 2));
                 }
             }
 

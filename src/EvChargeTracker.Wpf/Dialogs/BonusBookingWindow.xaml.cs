@@ -86,10 +86,10 @@ public partial class BonusBookingWindow : Window
         var to = when.ToDateTime(TimeOnly.MinValue).AddDays(31);
         int? linked = booking?.SessionId;
 
-        var db2 = AppState.NewDb();
+        var sessionsDb = AppState.NewDb();
         try
         {
-            var sessions = await AppState.VisibleSessions(db2, false).AsNoTracking()
+            var sessions = await AppState.VisibleSessions(sessionsDb, false).AsNoTracking()
                 .Where(s => s.StartedAt >= from && s.StartedAt < to || s.Id == linked)
                 .OrderByDescending(s => s.StartedAt)
                 .Select(s => new
@@ -120,7 +120,7 @@ public partial class BonusBookingWindow : Window
         }
         finally
         {
-            await db2.DisposeAsync();
+            await sessionsDb.DisposeAsync();
             // Cleared only after the kind, date and fields are filled, so the handlers they
             // trigger stay idle until now and then run once.
             _loading = false;

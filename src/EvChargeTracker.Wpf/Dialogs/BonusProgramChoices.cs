@@ -2,7 +2,7 @@ using EvChargeTracker.Core.Models;
 
 namespace EvChargeTracker.Wpf.Dialogs;
 
-/// <summary>One yearly-credit calculation in the editor's list.</summary>
+/// <summary>One rate of a bonus programme in the editor's list, as the text entered.</summary>
 public sealed class RateRow
 {
     public string ValidFrom { get; set; } = "";

@@ -565,7 +565,7 @@ public partial class InvoiceLinkWindow : Window
             charge.Connector, charge.ChargePointId,
             string.IsNullOrWhiteSpace(IssuerBox.Text) ? null : IssuerBox.Text.Trim(),
             _invoiceId);
-        var editor = new SessionEditWindow((int?)null, null, prefill) { Owner = this };
+        var editor = new SessionEditWindow(null, null, prefill) { Owner = this };
         if (editor.ShowDialog() != true || editor.SavedId is not int newId)
         {
             return;
@@ -623,7 +623,7 @@ public partial class InvoiceLinkWindow : Window
 
         // Counts sessions that are on this invoice now but are no longer picked. Saving will
         // unlink them.
-        var current = _invoiceId is int currentId
+        var unlinked = _invoiceId is int currentId
             ? Options.Count(o => o.Session?.InvoiceId == currentId && linked.All(r => r.Selected!.Session!.Id != o.Session.Id))
             : 0;
         var moves = linked.Count(r => r.Selected!.OtherInvoice is not null);
@@ -634,9 +634,9 @@ public partial class InvoiceLinkWindow : Window
         {
             confirm += "\n" + Loc.F("IN_ConfirmMove", moves);
         }
-        if (current > 0)
+        if (unlinked > 0)
         {
-            confirm += "\n" + Loc.F("IN_ConfirmUnlink", current);
+            confirm += "\n" + Loc.F("IN_ConfirmUnlink", unlinked);
         }
         if (unmatched > 0)
         {
@@ -682,9 +682,8 @@ public partial class InvoiceLinkWindow : Window
                 // path; otherwise they stay in the database.
                 if (await InvoiceStore.RootAsync(db) is { } root)
                 {
-                    var storagePath = await InvoiceStore.WriteAsync(
+                    invoice.StoragePath = await InvoiceStore.WriteAsync(
                         root, tenantId, date, _import.Sha256, importName, _import.Content);
-                    invoice.StoragePath = storagePath;
                     // The bytes are kept in the file store, and the row keeps only the path.
                     invoice.Content = Array.Empty<byte>();
                 }

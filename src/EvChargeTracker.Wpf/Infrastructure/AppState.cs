@@ -29,7 +29,7 @@ public static class AppState
     /// <summary>Fired by the shell when the vehicle selection changes.</summary>
     public static event Action? VehicleChanged;
 
-    /// <summary>Fired by the master-data window after any change (fuels, networks, cards, chips).</summary>
+    /// <summary>Fired by the master-data window after any change (vehicles, networks, cards, prices).</summary>
     public static event Action? MasterDataChanged;
 
     public static bool IsLoggedIn => User is not null;
@@ -68,7 +68,7 @@ public static class AppState
     /// <summary>
     /// The old vehicle id belongs to the old tenant, so it is reset to "All".
     /// </summary>
-    public static void SelectTenant(TenantAccess tenant)
+    public static void SelectTenant(TenantAccess? tenant)
     {
         Tenant = tenant;
         VehicleId = null;

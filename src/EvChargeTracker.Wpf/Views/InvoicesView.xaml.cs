@@ -42,7 +42,7 @@ public partial class InvoicesView : UserControl
                 .ToListAsync();
             // The converter is built from the session data and the toll dates, so it can convert
             // both kinds of row.
-            var conv = await AppState.ConverterForAsync(db, sessions, tolls.Select(t => t.Date));
+            var converter = await AppState.ConverterForAsync(db, sessions, tolls.Select(t => t.Date));
             // The null-forgiving operator holds because the query kept only rows with an
             // InvoiceId.
             var byInvoice = sessions.GroupBy(s => s.InvoiceId!.Value)
@@ -52,16 +52,16 @@ public partial class InvoicesView : UserControl
 
             var rows = invoices.Select(i =>
             {
-                var ss = byInvoice.GetValueOrDefault(i.Id) ?? new List<ChargingSession>();
-                var curs = ss.Select(s => s.Currency).Distinct().ToList();
+                var invoiceSessions = byInvoice.GetValueOrDefault(i.Id) ?? new List<ChargingSession>();
+                var currencies = invoiceSessions.Select(s => s.Currency).Distinct().ToList();
                 decimal value;
                 string sum;
                 // With a single currency, amounts are added in that currency and no conversion is
                 // done.
-                if (curs.Count == 1)
+                if (currencies.Count == 1)
                 {
-                    value = ss.Sum(s => s.TotalCost);
-                    sum = Money.Format(value, curs[0]);
+                    value = invoiceSessions.Sum(s => s.TotalCost);
+                    sum = Money.Format(value, currencies[0]);
                 }
                 else
                 {
@@ -69,28 +69,28 @@ public partial class InvoicesView : UserControl
                     // converted to the base currency, and a session that cannot be converted adds
                     // 0. A mixed sum can therefore understate the total. With no sessions the text
                     // stays empty and the value is 0.
-                    value = ss.Sum(s => conv.ToBase(s, s.TotalCost) ?? 0m);
-                    sum = ss.Count == 0 ? "" : Money.Format(value, AppState.BaseCurrency);
+                    value = invoiceSessions.Sum(s => converter.ToBase(s, s.TotalCost) ?? 0m);
+                    sum = invoiceSessions.Count == 0 ? "" : Money.Format(value, AppState.BaseCurrency);
                 }
                 // Do faktury se může připsat i samotné mýto — bez těchto řádků je součet faktury zkreslený.
-                if (ss.Count == 0
+                if (invoiceSessions.Count == 0
                     && tollsByInvoice.GetValueOrDefault(i.Id) is { Count: > 0 } invoiceTolls)
                 {
-                    var tollCurs = invoiceTolls.Select(t => t.Currency).Distinct().ToList();
-                    if (tollCurs.Count == 1)
+                    var tollCurrencies = invoiceTolls.Select(t => t.Currency).Distinct().ToList();
+                    if (tollCurrencies.Count == 1)
                     {
                         value = invoiceTolls.Sum(t => t.Amount);
-                        sum = Money.Format(value, tollCurs[0]);
+                        sum = Money.Format(value, tollCurrencies[0]);
                     }
                     else
                     {
                         // Mixed toll currencies are converted to the base currency, and a toll
                         // that cannot be converted counts as 0.
-                        value = invoiceTolls.Sum(t => TollService.ToBase(t, conv) ?? 0m);
+                        value = invoiceTolls.Sum(t => TollService.ToBase(t, converter) ?? 0m);
                         sum = Money.Format(value, AppState.BaseCurrency);
                     }
                 }
-                var energy = ss.Sum(s => s.EnergyKWh);
+                var energy = invoiceSessions.Sum(s => s.EnergyKWh);
                 return new InvoiceRow
                 {
                     Id = i.Id,
@@ -98,8 +98,8 @@ public partial class InvoicesView : UserControl
                     DateValue = i.InvoiceDate ?? DateOnly.FromDateTime(i.UploadedAt),
                     Issuer = i.Issuer,
                     Number = i.InvoiceNumber,
-                    Sessions = ss.Count,
-                    Energy = ss.Count == 0 ? "" : Num.Format(energy, 3, 3) + " kWh",
+                    Sessions = invoiceSessions.Count,
+                    Energy = invoiceSessions.Count == 0 ? "" : Num.Format(energy, 3, 3) + " kWh",
                     EnergyValue = energy,
                     Sum = sum,
                     SumValue = value,
@@ -149,9 +149,9 @@ public partial class InvoicesView : UserControl
             var fi = new FileInfo(dlg.FileName);
             // The size limit is 15 × 1024 × 1024 = 15,728,640 bytes. It is checked from file
             // metadata before the whole file is read into memory.
-            if (fi.Length > 15 * 1024 * 1024)
+            if (fi.Length > InvoiceReader.MaxBytes)
             {
-                MessageBox.Show(win, EvChargeTracker.Wpf.Infrastructure.Loc.F("IN_TooLarge", 15), EvChargeTracker.Wpf.Infrastructure.Loc.T("AppTitle"));
+                MessageBox.Show(win, Loc.F("IN_TooLarge", 15), Loc.T("AppTitle"));
                 return;
             }
             byte[] data = await File.ReadAllBytesAsync(dlg.FileName);
@@ -251,13 +251,13 @@ public partial class InvoicesView : UserControl
             await db.Tolls.Where(t => t.InvoiceId == r.Id && t.Invoice!.TenantId == tenantId)
                 .ExecuteUpdateAsync(u => u.SetProperty(t => t.InvoiceId, (int?)null));
             // The storage path must be read before the delete, because the row is gone afterwards.
-            string path = await db.Invoices.Where(i => i.Id == r.Id && i.TenantId == tenantId)
+            string? path = await db.Invoices.Where(i => i.Id == r.Id && i.TenantId == tenantId)
                 .Select(i => i.StoragePath).FirstOrDefaultAsync();
             await db.Invoices.Where(i => i.Id == r.Id && i.TenantId == tenantId).ExecuteDeleteAsync();
             // The stored file is removed only after the database row is deleted. If an earlier
             // step throws, the file stays.
-            var blobRoot = await InvoiceStore.RootAsync(db);
-            InvoiceStore.TryDelete(blobRoot, path);
+            var storeRoot = await InvoiceStore.RootAsync(db);
+            InvoiceStore.TryDelete(storeRoot, path);
         }
         catch (Exception ex)
         {

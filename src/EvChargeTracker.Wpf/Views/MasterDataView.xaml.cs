@@ -26,9 +26,9 @@ public partial class MasterDataView : UserControl
     {
         InitializeComponent();
         Language = System.Windows.Markup.XmlLanguage.GetLanguage(System.Globalization.CultureInfo.CurrentCulture.IetfLanguageTag);
-        Infrastructure.Loc.ApplyHeaders(VehicleGrid);
-        Infrastructure.Loc.ApplyHeaders(NetworkGrid);
-        Infrastructure.Loc.ApplyHeaders(CardGrid);
+        Loc.ApplyHeaders(VehicleGrid);
+        Loc.ApplyHeaders(NetworkGrid);
+        Loc.ApplyHeaders(CardGrid);
 
         _canVehicles = AppState.CanManageVehicles;
         _canGlobal = AppState.IsSystemAdmin;
@@ -136,7 +136,7 @@ public partial class MasterDataView : UserControl
         // assigned, so either can still be null here.
         if (DeleteButton is null || Tabs is null) return;
         DeleteButton.IsEnabled = Tabs.SelectedIndex != 0 || CanDelete(VehicleGrid.SelectedItem);
-        DeleteButton.ToolTip = DeleteButton.IsEnabled ? null : Infrastructure.Loc.T("MD_VehicleNoDelete");
+        DeleteButton.ToolTip = DeleteButton.IsEnabled ? null : Loc.T("MD_VehicleNoDelete");
         ToolTipService.SetShowOnDisabled(DeleteButton, true);
     }
 
@@ -154,9 +154,9 @@ public partial class MasterDataView : UserControl
         if (_db is null) return;
         CommitEdits();
         var selected = CurrentGrid.SelectedItem;
-        if (selected is null) { ShowStatus(Infrastructure.Loc.T("M_SelectRow"), true); return; }
-        if (!CanDelete(selected)) { ShowStatus(Infrastructure.Loc.T("MD_VehicleNoDelete"), true); return; }
-        if (MessageBox.Show(Infrastructure.Loc.T("M_ConfirmDelete"), Infrastructure.Loc.T("AppTitle"),
+        if (selected is null) { ShowStatus(Loc.T("M_SelectRow"), true); return; }
+        if (!CanDelete(selected)) { ShowStatus(Loc.T("MD_VehicleNoDelete"), true); return; }
+        if (MessageBox.Show(Loc.T("M_ConfirmDelete"), Loc.T("AppTitle"),
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         switch (selected)
         {
@@ -175,7 +175,7 @@ public partial class MasterDataView : UserControl
         if (_vehicles.Any(v => v.Id != 0 && string.IsNullOrWhiteSpace(v.Name))
             || _networks.Any(n => n.Id != 0 && string.IsNullOrWhiteSpace(n.Name))
             || _cards.Any(c => c.Id != 0 && string.IsNullOrWhiteSpace(c.Name)))
-        { ShowStatus(Infrastructure.Loc.F("M_Invalid", Infrastructure.Loc.T("Name")), true); return; }
+        { ShowStatus(Loc.F("M_Invalid", Loc.T("Name")), true); return; }
         // New rows without a name are not saved – they are removed before the save
         foreach (var v in _vehicles.Where(v => v.Id == 0 && string.IsNullOrWhiteSpace(v.Name)).ToList()) _vehicles.Remove(v);
         foreach (var n in _networks.Where(n => n.Id == 0 && string.IsNullOrWhiteSpace(n.Name)).ToList()) _networks.Remove(n);
@@ -186,7 +186,7 @@ public partial class MasterDataView : UserControl
             // After saving, added vehicles become Unchanged and can no longer be deleted, so the
             // button state is refreshed.
             UpdateDeleteButton();
-            ShowStatus(Infrastructure.Loc.T("M_Saved"), false);
+            ShowStatus(Loc.T("M_Saved"), false);
             // Other views are notified only after a successful save, never after a failed one.
             AppState.RaiseMasterDataChanged();
         }
@@ -194,10 +194,10 @@ public partial class MasterDataView : UserControl
         {
             // Any update failure is reported as an in-use vehicle, and the reload then discards
             // every pending change.
-            ShowStatus(Infrastructure.Loc.T("M_VehicleInUse"), true);
+            ShowStatus(Loc.T("M_VehicleInUse"), true);
             await LoadAsync();
         }
-        catch (Exception ex) { ShowStatus(Infrastructure.Loc.T("M_SaveFailed") + " " + ex.GetBaseException().Message, true); }
+        catch (Exception ex) { ShowStatus(Loc.T("M_SaveFailed") + " " + ex.GetBaseException().Message, true); }
     }
 
     private void PriceList_Click(object sender, RoutedEventArgs e)

@@ -226,16 +226,16 @@ public partial class SessionsView : UserControl
         var list = rows.ToList();
         // The sort descriptions are read before ItemsSource is replaced, because the new source
         // comes with a fresh view whose sort list starts empty.
-        var sorts = ((System.Windows.Data.CollectionView)SessionGrid.Items).SortDescriptions.ToList();
+        var sorts = SessionGrid.Items.SortDescriptions.ToList();
         SessionGrid.ItemsSource = list;
         // With no earlier sort, the list falls back to newest first, the same order the query
         // loaded it in.
         if (sorts.Count == 0)
             sorts.Add(new SortDescription(nameof(SessionRow.StartedAt), ListSortDirection.Descending));
         // the filter change sets up a new view that stays unsorted — restore the last (or the initial) sorting
-        ((System.Windows.Data.CollectionView)SessionGrid.Items).SortDescriptions.Clear();
+        SessionGrid.Items.SortDescriptions.Clear();
         foreach (var sort in sorts)
-            ((System.Windows.Data.CollectionView)SessionGrid.Items).SortDescriptions.Add(sort);
+            SessionGrid.Items.SortDescriptions.Add(sort);
         // The column arrows are set by hand, since adding SortDescriptions in code does not update
         // them; a column whose SortMemberPath matches no sort shows no arrow.
         foreach (var column in SessionGrid.Columns)

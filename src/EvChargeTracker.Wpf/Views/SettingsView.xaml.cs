@@ -188,11 +188,11 @@ public partial class SettingsView : UserControl
         {
             await using var db = AppState.NewDb();
             // The shared base currency is a single row with the key "BaseCurrency".
-            var setting = await db.Settings.FirstOrDefaultAsync(s => s.Key == "BaseCurrency");
+            var setting = await db.Settings.FirstOrDefaultAsync(s => s.Key == SettingKeys.BaseCurrency);
             if (setting is null)
             {
                 // Old database without a seeded value
-                db.Settings.Add(new AppSetting { Key = "BaseCurrency", Value = currency });
+                db.Settings.Add(new AppSetting { Key = SettingKeys.BaseCurrency, Value = currency });
             }
             else
             {

@@ -201,11 +201,11 @@ public partial class SummaryView : UserControl
             return;
 
         var sessions = Filtered();
-        var warning = RefreshPeriods(sessions, _converter, out var skippedTolls);
+        var skippedSessions = RefreshPeriods(sessions, _converter, out var skippedTolls);
         RefreshOperators(sessions, _converter);
         RefreshConsumption(sessions, _converter);
         var warnings = new List<string>();
-        if (warning > 0) warnings.Add(Loc.F("M_Skipped", warning));
+        if (skippedSessions > 0) warnings.Add(Loc.F("M_Skipped", skippedSessions));
         if (skippedTolls > 0) warnings.Add(Loc.F("TL_Skipped", skippedTolls));
         WarningText.Text = string.Join(" ", warnings);
         WarningText.Visibility = warnings.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -359,13 +359,13 @@ public partial class SummaryView : UserControl
             return parts;
         }
 
-        var now_ = Totals(now);
-        var before_ = Totals(before);
+        var nowTotals = Totals(now);
+        var beforeTotals = Totals(before);
         var notEnough = Loc.T("S_NoData");
-        EnergyPie.SetData(Slices(now_, true), Loc.T("S_ChartEnergy") + " · " + now.Name, FormatPieEnergy, notEnough);
-        CostPie.SetData(Slices(now_, false), Loc.T("S_ChartCost") + " · " + now.Name, v => Money.Format((decimal)v, currency), notEnough);
-        EnergyPiePrevious.SetData(Slices(before_, true), Loc.T("S_ChartEnergy") + " · " + before.Name, FormatPieEnergy, notEnough);
-        CostPiePrevious.SetData(Slices(before_, false), Loc.T("S_ChartCost") + " · " + before.Name, v => Money.Format((decimal)v, currency), notEnough);
+        EnergyPie.SetData(Slices(nowTotals, true), Loc.T("S_ChartEnergy") + " · " + now.Name, FormatPieEnergy, notEnough);
+        CostPie.SetData(Slices(nowTotals, false), Loc.T("S_ChartCost") + " · " + now.Name, v => Money.Format((decimal)v, currency), notEnough);
+        EnergyPiePrevious.SetData(Slices(beforeTotals, true), Loc.T("S_ChartEnergy") + " · " + before.Name, FormatPieEnergy, notEnough);
+        CostPiePrevious.SetData(Slices(beforeTotals, false), Loc.T("S_ChartCost") + " · " + before.Name, v => Money.Format((decimal)v, currency), notEnough);
         EnergyNowColumn.Header = "kWh " + now.Name;
         EnergyPreviousColumn.Header = "kWh " + before.Name;
         CostNowColumn.Header = Loc.T("G_Cost") + " " + now.Name;
@@ -373,10 +373,10 @@ public partial class SummaryView : UserControl
 
         // The union lists an operator that charged in only one of the two spans, with zeros on the
         // missing side, so that its change still shows.
-        OperatorGrid.ItemsSource = now_.Keys.Union(before_.Keys).Select(name =>
+        OperatorGrid.ItemsSource = nowTotals.Keys.Union(beforeTotals.Keys).Select(name =>
         {
-            var a = now_.GetValueOrDefault(name);
-            var b = before_.GetValueOrDefault(name);
+            var a = nowTotals.GetValueOrDefault(name);
+            var b = beforeTotals.GetValueOrDefault(name);
             return new OperatorRow
             {
                 Operator = name,

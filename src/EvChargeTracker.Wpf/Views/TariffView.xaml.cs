@@ -181,7 +181,7 @@ public partial class TariffView : UserControl
             hasCredits = yearCredits.Count > 0;
 
             // credits of this year's charges, converted to the base currency on the credit's day
-            var convert = await AppState.ConverterForAsync(db, sessions);
+            var converter = await AppState.ConverterForAsync(db, sessions);
             // Only credits tied to a session loaded above count, so the year and card filters also
             // apply to bonuses.
             var inYear = sessions.Select(s => s.Id).ToHashSet();
@@ -190,7 +190,7 @@ public partial class TariffView : UserControl
                 // Credits are stored in euros and converted at the credit's own day. A credit
                 // whose conversion yields null is skipped.
                 if (c.SessionId is int sid && inYear.Contains(sid) &&
-                    convert.ToBase(c.Euro, "EUR", 1m, c.Day.ToDateTime(TimeOnly.MinValue)) is decimal inBase)
+                    converter.ToBase(c.Euro, "EUR", 1m, c.Day.ToDateTime(TimeOnly.MinValue)) is decimal inBase)
                 {
                     // Several credits on one charge add up.
                     bonusByMonth[sid] = bonusByMonth.GetValueOrDefault(sid) + inBase;
