@@ -10,12 +10,12 @@ using Microsoft.EntityFrameworkCore;
 
 namespace EvChargeTracker.Wpf.Dialogs;
 
-/// <summary>Treueprogramm + Einlöse-Umrechnung.</summary>
+/// <summary>A loyalty programme and its redemption rates.</summary>
 public partial class BonusProgramWindow : Window
 {
     private readonly int? _programId;
 
-    /// <summary>Die gespeicherte (neue) Id nach „Übernehmen“.</summary>
+    /// <summary>The saved (new) id after saving.</summary>
     public int? SavedId { get; private set; }
 
     private readonly ObservableCollection<RateRow> _rates = new();
@@ -247,8 +247,8 @@ public partial class BonusProgramWindow : Window
             program.ExpiryRounding = expiryRounding;
             program.Rates.AddRange(rates);
 
-            // Verfallsdatum auf bestehende Gutschriften nachtragen (nur auf
-            // ausdrücklichen Wunsch).
+            // Fills in the expiry date on existing credits (only when explicitly
+            // asked for).
             if (_programId is { } existing && expiryMonths.HasValue
                 && ApplyExpiryCheck.IsChecked == true)
             {

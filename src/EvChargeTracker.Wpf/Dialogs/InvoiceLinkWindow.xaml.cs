@@ -28,7 +28,7 @@ public partial class InvoiceLinkWindow : Window
     private List<PriceProposal> _proposals = [];
     private RecognizedInvoice? _recognized;
 
-    /// <summary>Импорт — новый счёт, ещё не сохранённый.</summary>
+    /// <summary>Import — a new invoice, not saved yet.</summary>
     public InvoiceLinkWindow(InvoiceImport import) : this()
     {
         _import = import;
@@ -36,7 +36,7 @@ public partial class InvoiceLinkWindow : Window
         _text = import.Text;
     }
 
-    /// <summary>Сохранённый счёт — для добавления сессий или смены привязки.</summary>
+    /// <summary>A saved invoice — to add sessions or change the links.</summary>
     public InvoiceLinkWindow(int invoiceId) : this()
     {
         _invoiceId = invoiceId;
@@ -119,8 +119,8 @@ public partial class InvoiceLinkWindow : Window
     }
 
     /// <summary>
-    /// Строки окна: сессии в период счёта и сессии, уже привязанные к этому счёту. Найденные
-    /// совпадения предвыбраны.
+    /// The window's rows: sessions in the invoice's period and sessions already linked to this
+    /// invoice. The matches found are preselected.
     /// </summary>
     private async Task BuildRowsAsync(EvDbContext db)
     {
@@ -253,18 +253,18 @@ public partial class InvoiceLinkWindow : Window
             }
         }
 
-        // Сессии, которые эта же строка уже привязывала к этому счёту, занимают свои позиции
-        // до совпадений — так перечитка счёта не уводит зарядку, если те же суммы совпали в
-        // другом порядке.
+        // Sessions that this same line already linked to this invoice take their places before
+        // the matches — so re-reading the invoice does not move a charge away when the same
+        // amounts matched in another order.
         if (_invoiceId is int id)
         {
             // First pass: only sessions already on this invoice.
             Take(pool.Where(o => o.Session!.InvoiceId == id));
         }
-        // Затем сопоставляем только с сессиями без счёта.
+        // Then only sessions without an invoice are matched.
         Take(pool.Where(o => o.Session!.InvoiceId is null));
 
-        // Take оставляет null только у не сопоставленных счётом зарядок.
+        // Take leaves null only for charges the invoice matched to no session.
         for (var i = 0; i < charges.Count; i++)
         {
             // Charges with no match keep the "none" option but still get a row, so the user can
@@ -550,7 +550,7 @@ public partial class InvoiceLinkWindow : Window
     }
 
     /// <summary>
-    /// Создаёт сессию из распознанной строки счёта и выбирает её в этой строке.
+    /// Creates a session from a recognised invoice line and selects it in that line.
     /// </summary>
     private async void CreateSession_Click(object sender, RoutedEventArgs e)
     {
@@ -694,7 +694,7 @@ public partial class InvoiceLinkWindow : Window
             invoice.InvoiceNumber = NumberBox.Text.Trim();
             invoice.InvoiceDate = date;
 
-            // Сессии, снятые с этого счёта, освобождаются; выбранные привязываются к нему.
+            // Sessions taken off this invoice are released; the chosen ones are linked to it.
             var ids = linked.Select(r => r.Selected!.Session!.Id).ToList();
             var sessions = await AppState.VisibleSessions(db, false)
                 .Where(s => ids.Contains(s.Id) || _invoiceId != null && s.InvoiceId == _invoiceId)
@@ -718,8 +718,8 @@ public partial class InvoiceLinkWindow : Window
                 // overwrites an existing one.
                 if (row.TakeChargePoint && (row.Charge?.ChargePointId) is { } chargePoint)
                 {
-                    // Номер колонки со счёта переносится, только если он найден: пустым поле
-                    // не затирается.
+                    // The charge point id from the invoice is taken over only when it was found:
+                    // the field is not overwritten with an empty one.
                     session.ChargePointId = chargePoint.Length > 100 ? chargePoint[..100] : chargePoint;
                 }
                 if (row.TakeValues && row.Charge is { } charge)
@@ -744,8 +744,8 @@ public partial class InvoiceLinkWindow : Window
     }
 
     /// <summary>
-    /// Переносит в сессию значения распознанной строки счёта: энергию, цену, блокировку,
-    /// прочие сборы и стоимость зарядки.
+    /// Copies the values of a recognised invoice line into the session: energy, price, blocking,
+    /// other fees and the charging cost.
     /// </summary>
     private static void TakeValues(ChargingSession session, RecognizedCharge charge)
     {

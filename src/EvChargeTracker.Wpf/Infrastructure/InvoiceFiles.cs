@@ -40,7 +40,7 @@ public static class InvoiceFiles
     }
 
     /// <summary>
-    /// Otevře dokument ve výchozí aplikaci systému přes dočasný soubor.
+    /// Opens the document in the system's default app through a temporary file.
     /// </summary>
     public static async Task OpenExternalAsync(int invoiceId, Window owner)
     {
@@ -90,7 +90,7 @@ public static class InvoiceFiles
     }
 
     /// <summary>
-    /// Načte dokument přes vlastní kontext databáze.
+    /// Loads the document through a database context of its own.
     /// </summary>
     public static async Task<(string FileName, byte[] Bytes)?> LoadAsync(int invoiceId)
     {
@@ -117,7 +117,7 @@ public static class InvoiceFiles
                     File.Delete(file);
         }
         catch
-        { // úklid dočasných souborů pohoda
+        { // cleaning up temporary files is best-effort
         }
     }
 }

@@ -16,8 +16,8 @@ public static class InvoiceReader
     public static bool IsPdf(string fileName) => Path.GetExtension(fileName).Equals(".pdf", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Liest den Text einer Rechnung. Eine digitale PDF-Rechnung enthaelt ihre
-    /// Zeichen bereits; Scans und Bilder werden per OCR gelesen.
+    /// Reads the text of an invoice. A digital PDF invoice already holds its
+    /// characters; scans and images are read by OCR.
     /// </summary>
     public static Task<InvoiceText> ReadAsync(byte[] content, string fileName) => Task.Run(async () =>
     {
@@ -40,12 +40,12 @@ public static class InvoiceReader
         return new InvoiceText(ocrText, true, false);
     });
 
-    /// <summary>Hat eine PDF nennenswerten eigenen Text - sonst ist es ein Scan.</summary>
+    /// <summary>Whether a PDF has a noteworthy text of its own - otherwise it is a scan.</summary>
     private static bool HasText(string text) => text.Count(char.IsLetterOrDigit) >= 40;
 
     /// <summary>
-    /// Die Zeichen einer digitalen PDF-Rechnung, Seite fuer Seite nach ihrer Lage
-    /// zu Zeilen geordnet. Laesst sich die Datei nicht lesen, bleibt der Text leer.
+    /// The characters of a digital PDF invoice, page by page, ordered into lines by
+    /// their position. If the file cannot be read, the text stays empty.
     /// </summary>
     private static string ReadTextLayer(byte[] content)
     {
@@ -73,10 +73,10 @@ public static class InvoiceReader
     }
 
     /// <summary>
-    /// Zeilendetektion ueber die Grundlinie: ein Wort gehoert zur vorhandenen Zeile,
-    /// deren Grundlinie hoechstens die halbe kleinere Texthoehe (mindestens 2) von
-    /// seiner entfernt liegt, sonst entsteht eine neue. Die Zeilen werden von oben
-    /// nach unten, die Woerter einer Zeile von links nach rechts ausgegeben.
+    /// Line detection by baseline: a word belongs to the existing line whose
+    /// baseline lies at most half the smaller text height (at least 2) from its
+    /// own, otherwise a new line starts. Lines are output from top to bottom,
+    /// the words of a line from left to right.
     /// </summary>
     private static List<string> ToLines(IEnumerable<PlacedWord> words)
     {
@@ -100,8 +100,8 @@ public static class InvoiceReader
     }
 
     /// <summary>
-    /// Ein Wort mit seiner Lage auf der Seite: die Untergrenze ordnet die Zeilen,
-    /// die Hoehe bestimmt, wie weit eine Grundlinie abweichen darf.
+    /// A word with its position on the page: the bottom orders the lines,
+    /// the height decides how far a baseline may differ.
     /// </summary>
     private sealed record PlacedWord(string Text, double Left, double Bottom, double Height);
 
@@ -121,7 +121,7 @@ public static class InvoiceReader
         }
     }
 
-    /// <summary>Rendert die Seiten einer PDF nacheinander und liest sie per OCR.</summary>
+    /// <summary>Renders the pages of a PDF one after another and reads them by OCR.</summary>
     private static async Task<string> OcrPdfAsync(OcrEngine engine, byte[] content)
     {
         using var source = await ToStreamAsync(content);
@@ -130,8 +130,8 @@ public static class InvoiceReader
         for (uint pageIndex = 0; pageIndex < document.PageCount; pageIndex++)
         {
             using var page = document.GetPage(pageIndex);
-            // Skalierung auf das, was die OCR-Engine aufnehmen kann - Rechnungs-PDFs sind
-            // je nach Ersteller klein oder riesig, und die Schrift muss lesbar bleiben.
+            // Scaled to what the OCR engine can take - invoice PDFs are small or huge
+            // depending on who made them, and the print has to stay readable.
             var scale = Math.Min(3.125, OcrEngine.MaxImageDimension
                                         / Math.Max(page.Size.Width, page.Size.Height));
             var options = new PdfPageRenderOptions
@@ -161,8 +161,8 @@ public static class InvoiceReader
         image.Seek(0);
         var decoder = await BitmapDecoder.CreateAsync(image);
 
-        // Die OCR-Engine nimmt Bilder nur bis zu ihrer maximalen Kantenlaenge an;
-        // groessere Bilder werden deshalb schon beim Dekodieren verkleinert.
+        // The OCR engine takes images only up to its maximum edge length;
+        // larger images are therefore scaled down while decoding.
         var maximum = OcrEngine.MaxImageDimension;
         var transform = new BitmapTransform();
         var largest = Math.Max(decoder.PixelWidth, decoder.PixelHeight);
@@ -184,7 +184,7 @@ public static class InvoiceReader
     }
 
     /// <summary>
-    /// Rendert jede Seite einer PDF als PNG; ein Bild wird unveraendert zurueckgegeben.
+    /// Renders each page of a PDF as a PNG; an image is returned unchanged.
     /// </summary>
     public static Task<List<byte[]>> RenderPagesAsync(byte[] content, string fileName,
         double dpi = 150) => Task.Run(async () =>
@@ -220,7 +220,7 @@ public static class InvoiceReader
         }
         catch (Exception)
         {
-            // Die Vorschau ist optional; bereits gerenderte Seiten bleiben erhalten.
+            // The preview is optional; pages already rendered are kept.
         }
         return pages;
     });

@@ -1,6 +1,6 @@
 namespace EvChargeTracker.Wpf.Infrastructure;
 
 /// <summary>
-/// Text z dokladu plus zdroj (<c>FromOcr</c> = text z OCR). <c>OcrUnavailable</c> = OCR nebylo k dispozici.
+/// The text of a document plus its source (<c>FromOcr</c> = text from OCR). <c>OcrUnavailable</c> = OCR was not available.
 /// </summary>
 public sealed record InvoiceText(string Text, bool FromOcr, bool OcrUnavailable);

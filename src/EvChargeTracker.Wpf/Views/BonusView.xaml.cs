@@ -10,11 +10,11 @@ using Microsoft.EntityFrameworkCore;
 
 namespace EvChargeTracker.Wpf.Views;
 
-/// <summary>Bonusprogramme – Ladekarten-Punkte: Guthaben und jede Buchung auf
-/// einen Blick, mitsamt den Regeln des Programms.</summary>
+/// <summary>Bonus programmes – charge card points: the balance and every booking at
+/// a glance, together with the programme's rules.</summary>
 public partial class BonusView : UserControl
 {
-    /// <summary>Programme ändern dürfen Admins und wer Fahrzeuge verwalten darf.</summary>
+    /// <summary>Admins and whoever may manage vehicles may change programmes.</summary>
     private static bool CanManage => AppState.IsSystemAdmin || AppState.CanManageVehicles;
 
     private List<BonusProgram> _programs = [];
@@ -40,8 +40,8 @@ public partial class BonusView : UserControl
     /// <summary>Das angezeigte Programm.</summary>
     private BonusProgram? Current => (ProgramList.SelectedItem as ProgramItem)?.Program;
 
-    /// <summary>Lädt alle Programme des Mandanten und zeigt das gewünschte
-    /// (bzw. das zuletzt gewählte) an.</summary>
+    /// <summary>Loads all programmes of the tenant and shows the requested one
+    /// (or the one last chosen).</summary>
     private async Task LoadAsync(int? select = null)
     {
         try
@@ -92,8 +92,8 @@ public partial class BonusView : UserControl
 
     private void ProgramList_SelectionChanged(object sender, SelectionChangedEventArgs e) => ShowProgram();
 
-    /// <summary>Guthaben, nächster Verfall und die Regeln des gewählten
-    /// Programms; dann die Buchungen dazu.</summary>
+    /// <summary>The balance, the next expiry and the rules of the chosen
+    /// programme; then its bookings.</summary>
     private void ShowProgram()
     {
         var p = Current;
@@ -148,11 +148,11 @@ public partial class BonusView : UserControl
         _ = FillBookingsAsync(p);
     }
 
-    /// <summary>Alle Buchungen des gewählten Programms.</summary>
+    /// <summary>All bookings of the chosen programme.</summary>
     private async Task FillBookingsAsync(BonusProgram program)
     {
-        // Kurzbeschreibung der verknüpften Ladevorgänge; gelingt das Laden
-        // nicht, bleiben die Buchungen ohne sie.
+        // A short description of the linked charging sessions; if loading them
+        // fails, the bookings are shown without it.
         var ids = program.Bookings.Where(b => b.SessionId != null)
                          .Select(b => b.SessionId!.Value).Distinct().ToList();
         var sessions = new Dictionary<int, string>();
@@ -322,7 +322,7 @@ public partial class BonusView : UserControl
         await LoadAsync(p.Id);
     }
 
-    /// <summary>Bucht die Punkte zu einem Ladevorgang nach der Programm-Regel.</summary>
+    /// <summary>Books the points for charging sessions by the programme's rule.</summary>
     private async void Earn_Click(object sender, RoutedEventArgs e)
     {
         if (!AppState.CanEditSessions || Current is not { } program)
@@ -331,7 +331,7 @@ public partial class BonusView : UserControl
             await LoadAsync(program.Id);
     }
 
-    /// <summary>Tabellenzeile der Buchungsliste.</summary>
+    /// <summary>A table row of the booking list.</summary>
     private sealed class BookingRow
     {
         /// <summary>

@@ -72,7 +72,7 @@ public partial class InvoicesView : UserControl
                     value = invoiceSessions.Sum(s => converter.ToBase(s, s.TotalCost) ?? 0m);
                     sum = invoiceSessions.Count == 0 ? "" : Money.Format(value, AppState.BaseCurrency);
                 }
-                // Do faktury se může připsat i samotné mýto — bez těchto řádků je součet faktury zkreslený.
+                // A toll alone may also be billed on an invoice — without these lines the invoice total would be wrong.
                 if (invoiceSessions.Count == 0
                     && tollsByInvoice.GetValueOrDefault(i.Id) is { Count: > 0 } invoiceTolls)
                 {
@@ -109,7 +109,7 @@ public partial class InvoicesView : UserControl
                 };
             }).ToList();
             InvoiceGrid.ItemsSource = rows;
-            // Základní pořadí: podle data faktury.
+            // Default order: by invoice date.
             InvoiceGrid.Items.SortDescriptions.Clear();
             // Sorting by DateValue, not the text column, keeps the "dd.MM.yyyy" strings from
             // sorting by day first.
@@ -201,7 +201,7 @@ public partial class InvoicesView : UserControl
     }
 
     /// <summary>
-    /// Otevře okno propojení a po jeho zavření znovu načte seznam faktur.
+    /// Opens the link window and reloads the invoice list once it closes.
     /// </summary>
     private async Task OpenLinkAsync(InvoiceLinkWindow window)
     {

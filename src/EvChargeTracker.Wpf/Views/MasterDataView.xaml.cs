@@ -58,7 +58,7 @@ public partial class MasterDataView : UserControl
             _db?.Dispose();
             _db = AppState.NewDb();
             int tenant = AppState.TenantId;
-            // Автомобилите се зареждат само при право за управлението им; мрежите и картите – само за системен админ
+            // Vehicles are loaded only with the right to manage them; networks and cards only for a system admin
             if (_canVehicles)
                 await _db.Vehicles.Where(v => v.TenantId == tenant).OrderBy(v => v.Name).LoadAsync();
             if (_canGlobal)
@@ -126,7 +126,7 @@ public partial class MasterDataView : UserControl
         grid.BeginEdit();
     }
 
-    // Автомобил може да се трие само докато още не е записан
+    // A vehicle may be deleted only while it has not been saved yet
     private bool CanDelete(object? item)
         => item is not Vehicle v || (_db is not null && _db.Entry(v).State == EntityState.Added);
 

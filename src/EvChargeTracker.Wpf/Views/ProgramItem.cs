@@ -3,8 +3,8 @@ using EvChargeTracker.Core.Models;
 namespace EvChargeTracker.Wpf.Views;
 
 /// <summary>
-/// Anzeige-Wrapper: kapselt ein <see cref="BonusProgram"/>
-/// und bietet Name + Zusammenfassung für die UI.
+/// Display wrapper: holds a <see cref="BonusProgram"/>
+/// and offers its name and a summary for the UI.
 /// </summary>
 public sealed record ProgramItem(
     BonusProgram Program,

@@ -1,7 +1,7 @@
 namespace EvChargeTracker.Wpf.Views;
 
-// Едно зареждане за мрежата – отделен тип, за да работи сортирането по числа
-// (форматираният низ сортира "10" преди "9").
+// One charging session for the grid – a type of its own, so sorting works by numbers
+// (the formatted string sorts "10" before "9").
 public class SessionRow
 {
     /// <summary>

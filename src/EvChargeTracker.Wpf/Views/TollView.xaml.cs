@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace EvChargeTracker.Wpf.Views;
 
-/// <summary>Zeile der Mautliste. Spalten aus Properties, damit das Datagrid sortiert.</summary>
+/// <summary>A row of the toll list. The columns are properties, so the data grid can sort them.</summary>
 public class TollRow
 {
     public int Id { get; init; }
@@ -30,8 +30,8 @@ public class TollRow
 }
 
 /// <summary>
-/// Mautwege und Maut-Vignetten. Beide Arten leben in derselben Tabelle, unterscheiden sich nur
-/// an ihrem Feld <see cref="TollEntry.Kind"/> – eine Vignette hat entsprechend ein Ablaufdatum.
+/// Toll routes and toll vignettes. Both kinds live in the same table and differ only in their
+/// <see cref="TollEntry.Kind"/> field – a vignette accordingly has an expiry date.
 /// </summary>
 public partial class TollView : UserControl
 {
@@ -252,10 +252,10 @@ public partial class TollView : UserControl
     }
 }
 
-/// <summary>Formatierung der Geltung einer Mautposition.</summary>
+/// <summary>Formats how long a toll entry is valid.</summary>
 public static class TollText
 {
-    /// <summary>Datum bzw. Zeitraum bis. Die Strecke gilt nur an ihrem Tag, die Vignette bis zum Ablauf.</summary>
+    /// <summary>The date, or the period up to the end. A route is valid on its day only, a vignette until it expires.</summary>
     public static string Period(TollEntry toll)
     {
         var from = toll.Date.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
