@@ -1,8 +1,5 @@
-using System;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using EvChargeTracker.Core.Data;
@@ -249,7 +246,7 @@ public partial class TollEditWindow : Window
         {
             var info = new FileInfo(dialog.FileName);
             // Files over 15 MiB (15,728,640 bytes) are refused before being read into memory.
-            if (info.Length > 15 * 1024 * 1024)
+            if (info.Length > InvoiceReader.MaxBytes)
             {
                 ErrorText.Text = Loc.F("IN_TooLarge", 15);
                 return;
@@ -292,9 +289,9 @@ public partial class TollEditWindow : Window
     /// <summary>Open and remove are offered only while a receipt is attached.</summary>
     private void ShowReceipt()
     {
-        var has = _invoiceId is not null || _newFile is not null;
-        OpenReceiptButton.Visibility = RemoveReceiptButton.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
-        if (!has) ReceiptText.Text = "";
+        var hasReceipt = _invoiceId is not null || _newFile is not null;
+        OpenReceiptButton.Visibility = RemoveReceiptButton.Visibility = hasReceipt ? Visibility.Visible : Visibility.Collapsed;
+        if (!hasReceipt) ReceiptText.Text = "";
     }
 
     // — save ————————————————————————————————————————————————————————————————

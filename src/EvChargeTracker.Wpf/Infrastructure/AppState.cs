@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using EvChargeTracker.Core.Data;
 using EvChargeTracker.Core.Models;
 using EvChargeTracker.Core.Services;

@@ -11,7 +11,7 @@ using EvChargeTracker.Wpf.Infrastructure;
 namespace EvChargeTracker.Wpf.Views;
 
 /// <summary>
-/// Administration: tenants, login accounts and their mandates. Own context
+/// Administration: tenants, login accounts and their memberships. Own context
 /// like the other master-data views; both grids land in the same SaveChanges.
 /// </summary>
 public partial class AdminView : UserControl
@@ -112,7 +112,7 @@ public partial class AdminView : UserControl
         }
         if (!Confirm()) return;
 
-        // Tenants may carry members, wallboxes and sessions; deleting one that
+        // Tenants may carry members, vehicles and sessions; deleting one that
         // does is rejected by the database when saving.
         _tenants.Remove(t);
         ShowStatus("", false);
@@ -214,7 +214,7 @@ public partial class AdminView : UserControl
         // An unsaved user is only detached, so nothing is inserted. Remove is used for persisted
         // users so a delete is issued.
         if (user.Id == 0)
-            _db.Entry(user).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+            _db.Entry(user).State = EntityState.Detached;
         else
             _db.Users.Remove(user);
 

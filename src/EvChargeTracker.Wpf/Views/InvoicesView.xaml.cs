@@ -217,7 +217,7 @@ public partial class InvoicesView : UserControl
         if (Selected() is { } r) await OpenLinkAsync(new InvoiceLinkWindow(r.Id));
     }
 
-    private async void InvoiceGrid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private async void InvoiceGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         // Unlike the Link button, a double-click with no selected row does nothing and shows no
         // message.

@@ -109,7 +109,7 @@ public partial class SessionsView : UserControl
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(ex.GetBaseException().Message, Loc.T("AppTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(ex.GetBaseException().Message, Loc.T("AppTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -259,10 +259,10 @@ public partial class SessionsView : UserControl
     private async void Edit_Click(object sender, RoutedEventArgs e)
     {
         if (SessionGrid.SelectedItem is SessionRow row) await OpenEditorAsync(row.Id);
-        else System.Windows.MessageBox.Show(Loc.T("M_SelectRow"), Loc.T("AppTitle"));
+        else MessageBox.Show(Loc.T("M_SelectRow"), Loc.T("AppTitle"));
     }
 
-    private async void SessionGrid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private async void SessionGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (AppState.CanEditSessions && SessionGrid.SelectedItem is SessionRow row) await OpenEditorAsync(row.Id);
     }
@@ -270,7 +270,7 @@ public partial class SessionsView : UserControl
     private async void Copy_Click(object sender, RoutedEventArgs e)
     {
         if (SessionGrid.SelectedItem is SessionRow row) await OpenEditorAsync(null, copyFromId: row.Id);
-        else System.Windows.MessageBox.Show(Loc.T("M_SelectRow"), Loc.T("AppTitle"));
+        else MessageBox.Show(Loc.T("M_SelectRow"), Loc.T("AppTitle"));
     }
 
     private async Task OpenEditorAsync(int? sessionId, int? copyFromId = null)
@@ -290,8 +290,8 @@ public partial class SessionsView : UserControl
 
     private async void Delete_Click(object sender, RoutedEventArgs e)
     {
-        if (SessionGrid.SelectedItem is not SessionRow row) { System.Windows.MessageBox.Show(Loc.T("M_SelectRow"), Loc.T("AppTitle")); return; }
-        if (System.Windows.MessageBox.Show(Loc.T("M_ConfirmDelete"), Loc.T("AppTitle"),
+        if (SessionGrid.SelectedItem is not SessionRow row) { MessageBox.Show(Loc.T("M_SelectRow"), Loc.T("AppTitle")); return; }
+        if (MessageBox.Show(Loc.T("M_ConfirmDelete"), Loc.T("AppTitle"),
                 MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         try
         {
@@ -300,7 +300,7 @@ public partial class SessionsView : UserControl
             // and ExecuteDeleteAsync removes the row without loading it first.
             await AppState.VisibleSessions(db).Where(s => s.Id == row.Id).ExecuteDeleteAsync();
         }
-        catch (Exception ex) { System.Windows.MessageBox.Show(ex.GetBaseException().Message, Loc.T("AppTitle"), MessageBoxButton.OK, MessageBoxImage.Error); }
+        catch (Exception ex) { MessageBox.Show(ex.GetBaseException().Message, Loc.T("AppTitle"), MessageBoxButton.OK, MessageBoxImage.Error); }
         // The list is reloaded even after a failed delete, so the grid matches what is in the
         // database.
         await LoadAsync();

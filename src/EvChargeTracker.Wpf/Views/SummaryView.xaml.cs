@@ -306,7 +306,7 @@ public partial class SummaryView : UserControl
     private static string ShortLabel(DateTime start, PeriodKind kind) => kind switch
     {
         PeriodKind.Day => start.ToString("dd.MM.", CultureInfo.InvariantCulture),
-        PeriodKind.Week => "W" + System.Globalization.ISOWeek.GetWeekOfYear(start).ToString("00"),
+        PeriodKind.Week => "W" + ISOWeek.GetWeekOfYear(start).ToString("00"),
         PeriodKind.Month => start.ToString("MMM yy", CultureInfo.CurrentUICulture),
         PeriodKind.Quarter => $"Q{(start.Month - 1) / 3 + 1} {start:yy}",
         _ => start.Year.ToString(CultureInfo.InvariantCulture),
