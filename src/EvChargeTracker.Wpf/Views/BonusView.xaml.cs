@@ -37,7 +37,7 @@ public partial class BonusView : UserControl
         Loaded += async (_, _) => await LoadAsync();
     }
 
-    /// <summary>Das angezeigte Programm.</summary>
+    /// <summary>The programme shown.</summary>
     private BonusProgram? Current => (ProgramList.SelectedItem as ProgramItem)?.Program;
 
     /// <summary>Loads all programmes of the tenant and shows the requested one
@@ -88,7 +88,7 @@ public partial class BonusView : UserControl
         }
     }
 
-    // ---------------------------------------------------------- Anzeige
+    // ---------------------------------------------------------- Display
 
     private void ProgramList_SelectionChanged(object sender, SelectionChangedEventArgs e) => ShowProgram();
 
@@ -266,7 +266,7 @@ public partial class BonusView : UserControl
         await LoadAsync();
     }
 
-    // ---------------------------------------------------------- Buchungen
+    // ---------------------------------------------------------- Bookings
 
     private async void Book_Click(object sender, RoutedEventArgs e)
     {

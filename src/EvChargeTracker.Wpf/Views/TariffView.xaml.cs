@@ -161,9 +161,8 @@ public partial class TariffView : UserControl
 
         List<Core.Models.ChargingSession> sessions;
         List<Core.Services.BonusCredit> yearCredits;
-        // Despite its name, this is keyed by session id: each entry holds the summed credits of
-        // one charge.
-        var bonusByMonth = new Dictionary<int, decimal>();
+        // Keyed by session id: each entry holds the summed credits of one charge.
+        var bonusBySession = new Dictionary<int, decimal>();
         var hasCredits = false;
         try
         {
@@ -193,14 +192,14 @@ public partial class TariffView : UserControl
                     converter.ToBase(c.Euro, "EUR", 1m, c.Day.ToDateTime(TimeOnly.MinValue)) is decimal inBase)
                 {
                     // Several credits on one charge add up.
-                    bonusByMonth[sid] = bonusByMonth.GetValueOrDefault(sid) + inBase;
+                    bonusBySession[sid] = bonusBySession.GetValueOrDefault(sid) + inBase;
                 }
             }
         }
         catch (Exception ex) { if (run == _compute) VerdictText.Text = ex.GetBaseException().Message; return; }
         if (run != _compute) return;
 
-        var r = TariffComparisonService.Compare(tariffA, tariffB, sessions, year, month.Month, bonusByMonth);
+        var r = TariffComparisonService.Compare(tariffA, tariffB, sessions, year, month.Month, bonusBySession);
 
         // -- verdict --
         var monthName = $"{month.Name} {year}";
@@ -261,7 +260,7 @@ public partial class TariffView : UserControl
         {
             // The selected month reuses the result already computed above instead of comparing it
             // again.
-            var rm = m == month.Month ? r : TariffComparisonService.Compare(tariffA, tariffB, sessions, year, m, bonusByMonth);
+            var rm = m == month.Month ? r : TariffComparisonService.Compare(tariffA, tariffB, sessions, year, m, bonusBySession);
             yearRows.Add(new TariffYearRow
             {
                 Month = CultureInfo.CurrentUICulture.DateTimeFormat.GetMonthName(m),
