@@ -1,7 +1,7 @@
 namespace EvChargeTracker.Wpf.Views;
 
 /// <summary>
-/// Month is the number behind each choice and Name is the text the dialog shows for it.
+/// Month is the number behind each choice and Name is the text the month box shows for it.
 /// </summary>
 public record MonthChoice(int Month, string Name);
 /// <summary>
